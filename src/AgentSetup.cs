@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using Eto.Forms;
 using Rhino;
+using RhinoSketchingTool.UI;
 
 namespace RhinoSketchingTool
 {

@@ -600,4 +600,12 @@ internal static partial class AnnotationGroups
         }
         finally { tidying = false; }
     }
+
+    static void Tidy(RhinoDoc doc)
+    {
+        // Reading adopts moved parents and unrecorded group layers. A quiet save keeps what it
+        // found without marking the document modified.
+        AnnotationGroupState state = Read(doc);
+        if (state.Pending) Save(doc, state, true);
+    }
 }

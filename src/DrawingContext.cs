@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Rhino.Geometry;
 
-namespace RhinoSketchingTool
+namespace RhinoSketchingTool.UI
 {
     // Gives the agent the user's drawings, so plain words like "this" can mean "my sketch".
     // Only sketches and comments whose groups are checked for the agent on the Layers tab
@@ -184,5 +184,13 @@ namespace RhinoSketchingTool
         {
             return new List<object> { point.X, point.Y, point.Z };
         }
+    }
+
+    // What Capture hands the agent. The empty one, for no document, has no groups, no images and no text.
+    internal sealed class DrawingContextSnapshot
+    {
+        internal int[] SketchGroups = [], CommentGroups = [];
+        internal List<SketchController.CommentImageRef> Images = [];
+        internal string Text = "";
     }
 }

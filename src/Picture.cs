@@ -42,7 +42,7 @@ namespace RhinoSketchingTool
         /// Opacity is taken on a 0..1 scale and rounded to a byte alpha. For example, 0.35 becomes
         /// 89 and 0.92 becomes 235.
         /// </summary>
-        public static Brush Fill(Color colour, double opacity = 1) =>
+        public static System.Windows.Media.Brush Fill(Color colour, double opacity = 1) =>
             new SolidColorBrush(Color.FromArgb((byte)Math.Round(255 * opacity), colour.R, colour.G, colour.B));
 
         // WPF DrawingContext rasterised, premultiply-undone to straight ARGB.
