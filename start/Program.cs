@@ -12,7 +12,7 @@ namespace RhinoSketchingTool.Start
     // one document and its views, loads the plug-in as Rhino loads one that loads at start-up, then
     // reads typed lines until the input ends and prints what the command line prints.
     //
-    //   start.exe [--no-webview] [--settings FOLDER]
+    //   start.exe [--no-webview] [--settings FOLDER] [--rhinomcp missing|disabled|enabled]
     //
     //   Crayon                      any other line: a command, as on Rhino's command line
     //   down|move|up|double X Y     the left button in the active view, in its pixels
@@ -36,6 +36,10 @@ namespace RhinoSketchingTool.Start
             int at = Array.IndexOf(args, "--settings");
             if (at >= 0 && at + 1 < args.Length) settings = args[at + 1];
             Host.Start(settings, !args.Contains("--no-webview"));
+            // RhinoMCP is installed only where the option says so, enabled or disabled.
+            at = Array.IndexOf(args, "--rhinomcp");
+            string mcp = at >= 0 && at + 1 < args.Length ? args[at + 1] : "missing";
+            if (mcp != "missing") Host.Install(typeof(RhMcp.RhinoMcpHost).Assembly, mcp == "enabled");
             if (Host.Load(typeof(SketchPlugin).Assembly) == null) return 1;
             string line;
             while ((line = Console.ReadLine()) != null)
