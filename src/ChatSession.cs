@@ -104,7 +104,7 @@ namespace RhinoSketchingTool
                 // only. Close swaps in a new one, so late output of a closed process is never read.
                 var target = queue = new ConcurrentQueue<object>();
                 lock (errors) { errors.Clear(); }
-                new Thread(() => Read(started, target)) { IsBackground = true, Name = "crayon-claude" }.Start();
+                new Thread(() => CodexSession.Read(started, target)) { IsBackground = true, Name = "crayon-claude" }.Start();
                 new Thread(() => ReadErrors(started)) { IsBackground = true, Name = "crayon-claude-errors" }.Start();
                 // The reply carries the model list and the account.
                 Control("initialize");
@@ -244,24 +244,6 @@ namespace RhinoSketchingTool
             // whole session.
             try { if (process == null) return; var bytes = Encoding.UTF8.GetBytes(Json.Write(message) + "\n"); process.StandardInput.BaseStream.Write(bytes, 0, bytes.Length); process.StandardInput.BaseStream.Flush(); }
             catch (Exception exception) { Transcript.AddNotice("Claude Code stopped responding: " + exception.Message, true); Close(); }
-        }
-
-        /// <summary>
-        /// Static, and given the process and queue as arguments, so it never sees the session's
-        /// later fields. Lines that are not JSON objects are dropped. An int is the end marker: the
-        /// exit code, or -1 if reading failed.
-        /// </summary>
-        static void Read(Process source, ConcurrentQueue<object> target)
-        {
-            try
-            {
-                string line;
-                while ((line = source.StandardOutput.ReadLine()) != null)
-                    if (Json.Parse(line) is Dictionary<string, object> message) target.Enqueue(message);
-                source.WaitForExit();
-                target.Enqueue(source.ExitCode);
-            }
-            catch (Exception) { target.Enqueue(-1); }
         }
 
         void ReadErrors(Process source)

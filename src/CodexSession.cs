@@ -277,7 +277,7 @@ namespace RhinoSketchingTool
         /// later fields. Lines that are not JSON objects are dropped. An int is the end marker: the
         /// exit code, or -1 if reading failed.
         /// </summary>
-        static void Read(Process source, ConcurrentQueue<object> target)
+        internal static void Read(Process source, ConcurrentQueue<object> target)
         {
             try
             {
