@@ -22,6 +22,7 @@ namespace RhinoSketchingTool.Start
     //   type TEXT                   typing into the focused text field
     //   key Return|Escape           a key in the open panel or window
     //   file PATH                   the file the next file dialog answers
+    //   rhinomcp enabled|disabled   RhinoMCP installed from now on, as Options > Plug-ins leaves it
     //   page header|body|agent JSON an action that page hands back through its take()
     //   state header|body|agent     the last state that page was sent
     //   wait MS                     pumps the idle loop, timers and posted calls
@@ -74,14 +75,16 @@ namespace RhinoSketchingTool.Start
                 case "type": Headless.Type(rest); break;
                 case "key": Headless.Key(rest); break;
                 case "file": Headless.NextFile = rest; break;
+                case "rhinomcp": Host.Install(typeof(RhMcp.RhinoMcpHost).Assembly, rest == "enabled"); break;
                 case "page":
                     string[] page = rest.Split(new[] { ' ' }, 2);
                     Headless.Queue(page[0], page[1]);
                     break;
                 case "state": Console.WriteLine(Headless.State(rest) ?? "(no state)"); break;
                 case "wait":
-                    var until = DateTime.UtcNow.AddMilliseconds(numbers.Length > 0 ? numbers[0] : 500);
-                    do { Host.Idle(); Headless.Pump(50); } while (DateTime.UtcNow < until);
+                    // Pass by pass, 50 ms of timers each, so they fire as often however long the idle passes take.
+                    double left = numbers.Length > 0 ? numbers[0] : 500;
+                    do { Host.Idle(); Headless.Pump(50); } while ((left -= 50) > 0);
                     break;
                 case "objects": Objects(); break;
                 case "panel": Console.WriteLine(Headless.Dump()); break;

@@ -170,11 +170,11 @@ namespace System.Windows.Media
         public FontStretch Stretch { get; }
     }
 
-    // Text is laid out and measured only by WPF, so no FormattedText is ever made here.
+    // Made as WPF makes one, laying nothing out; measuring the text is WPF's alone.
     public sealed class FormattedText
     {
         public FormattedText(string textToFormat, CultureInfo culture, FlowDirection flowDirection, Typeface typeface,
-            double emSize, Brush foreground, double pixelsPerDip) => throw Wpf.Off();
+            double emSize, Brush foreground, double pixelsPerDip) { }
 
         public double Width => throw Wpf.Off();
         public double Height => throw Wpf.Off();

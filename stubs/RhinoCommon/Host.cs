@@ -7,6 +7,7 @@ using System.Threading;
 using Rhino.ApplicationSettings;
 using Rhino.Commands;
 using Rhino.Display;
+using Rhino.DocObjects;
 using Rhino.PlugIns;
 using Rhino.Runtime;
 using Rhino.UI;
@@ -15,7 +16,7 @@ namespace Rhino
 {
     public static class Host
     {
-        static bool pressed;
+        static bool pressed, taken;
 
         /// <summary>
         /// Starts Rhino with one document and its standard views (Top, Front, Right and Perspective, the active one), each
@@ -53,7 +54,8 @@ namespace Rhino
 
         /// <summary>
         /// The left button in the active view at (x, y), in its client pixels: down, move, up, double (the second click of a
-        /// double click: its double-click event and its release) or leave. Moves while the button is down carry it.
+        /// double click: its double-click event and its release) or leave. Moves while the button is down carry it. A click
+        /// no callback took selects, as Rhino's does, outside a command.
         /// </summary>
         public static void Mouse(string kind, double x, double y)
         {
@@ -66,7 +68,7 @@ namespace Rhino
                 case "down":
                     pressed = true;
                     Eto.Headless.Headless.Buttons = Eto.Forms.MouseButtons.Primary;
-                    MouseCallback.Send("OnMouseDown", (c, e) => c.OnMouseDown(e), Args(MouseButton.Left));
+                    taken = MouseCallback.Send("OnMouseDown", (c, e) => c.OnMouseDown(e), Args(MouseButton.Left));
                     break;
                 case "move":
                     MouseCallback.Send("OnMouseMove", (c, e) => c.OnMouseMove(e), Args(pressed ? MouseButton.Left : MouseButton.None));
@@ -74,7 +76,8 @@ namespace Rhino
                 case "up":
                     pressed = false;
                     Eto.Headless.Headless.Buttons = Eto.Forms.MouseButtons.None;
-                    MouseCallback.Send("OnMouseUp", (c, e) => c.OnMouseUp(e), Args(MouseButton.Left));
+                    if (!MouseCallback.Send("OnMouseUp", (c, e) => c.OnMouseUp(e), Args(MouseButton.Left)) && !taken && !Command.InCommand())
+                        Select(view, at);
                     break;
                 case "double":
                     MouseCallback.Send("OnMouseDoubleClick", (c, e) => c.OnMouseDoubleClick(e), Args(MouseButton.Left));
@@ -87,6 +90,15 @@ namespace Rhino
                     break;
                 default: throw new ArgumentException("Mouse events are down, move, up, double and leave, not " + kind + ".", nameof(kind));
             }
+        }
+
+        /// <summary>A click selects the object under it alone; one on nothing clears the selection.</summary>
+        static void Select(RhinoView view, Point at)
+        {
+            RhinoObject picked = DisplayPipeline.Pick(view, at);
+            view.Document.Objects.UnselectAll();
+            if (picked != null) view.Document.Objects.Select(picked.Id);
+            view.Redraw();
         }
 
         /// <summary>One pass of Rhino's idle loop: calls posted to the UI thread (Eto's and Rhino's) run, views asked to redraw are drawn, Idle fires.</summary>

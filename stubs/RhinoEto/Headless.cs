@@ -263,7 +263,7 @@ namespace Eto.Headless
                     .Append(" of [").Append(string.Join(" | ", Items(list))).Append(']');
             if (control is SegmentedButton segments)
                 foreach (SegmentedItem item in segments.Items) text.Append(item.Selected ? " [*" : " [").Append(item.Text).Append(']');
-            if (control is WebView web) text.Append(" page=").Append(((WebViewHandler)web.Handler).Page ?? "none");
+            if (control is WebView web) text.Append(" page=").Append(((WebViewHandler)web.Handler).Page ?? "none").Append(" height=").Append(web.Height);
             if (!control.Enabled) text.Append(" (disabled)");
             if (control == Focused) text.Append(" (focused)");
             if (!control.Visible) { text.AppendLine(" (hidden)"); return; }

@@ -45,7 +45,9 @@ namespace RhMcp
         {
             Stop(doc);
             var server = new HttpListener();
+            // Both loopback names: the endpoint Crayon hands the CLIs says localhost.
             server.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            server.Prefixes.Add("http://localhost:" + port + "/");
             try { server.Start(); }
             catch (HttpListenerException) { return false; }
             servers[doc.RuntimeSerialNumber] = server;

@@ -2,13 +2,14 @@
 // It speaks the same stream-json protocol over stdio: control requests (initialize, interrupt,
 // set_model, set_permission_mode, apply_flag_settings), user messages answered with the init
 // line, a streamed reply and the whole message, a Write tool asked for through can_use_tool,
-// and the result line; "auth login" and "auth logout" keep the account in CLAUDE_CONFIG_DIR.
+// a RhinoMCP tool call when the prompt asks about objects, and the result line; "auth login" and "auth logout" keep the account in CLAUDE_CONFIG_DIR.
 // No model runs: every reply is computed from the prompt it was sent.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -22,9 +23,9 @@ static class Program
     static readonly Dictionary<string, Dictionary<string, object>> answers = new Dictionary<string, Dictionary<string, object>>();
     static readonly HashSet<string> allowed = new HashSet<string>();
     static string session = Guid.NewGuid().ToString(), model = "default", mode = "default", effort = "";
-    static string[] servers = new string[0];
+    static Dictionary<string, object> servers = new Dictionary<string, object>();
     static volatile bool interrupted, ended;
-    static int next;
+    static int next, asks;
 
     static readonly object[] catalog = {
         Map("value", "default", "resolvedModel", "stand-in-sonnet", "displayName", "Default (recommended)", "description", "The stand-in's sonnet", "supportsEffort", true, "supportedEffortLevels", new[] { "low", "medium", "high" }),
@@ -43,7 +44,7 @@ static class Program
                 case "--model": model = value; break;
                 case "--permission-mode": mode = value; break;
                 case "--effort": effort = value; break;
-                case "--mcp-config": servers = Sub(json.DeserializeObject(value), "mcpServers").Keys.ToArray(); break;
+                case "--mcp-config": servers = Sub(json.DeserializeObject(value), "mcpServers"); break;
                 default: if (args[i].StartsWith("--resume=")) session = args[i].Substring(9); break;
             }
         }
@@ -98,7 +99,7 @@ static class Program
         int pictures = blocks.Count(block => Text(block, "type") == "image");
         var account = Account();
         Emit(Map("type", "system", "subtype", "init", "cwd", Environment.CurrentDirectory, "session_id", session, "model", Resolved(), "permissionMode", mode,
-            "claude_code_version", Version, "apiKeySource", "none", "tools", new[] { "Write" }, "mcp_servers", servers.Select(name => Map("name", name, "status", "pending")).ToArray()));
+            "claude_code_version", Version, "apiKeySource", "none", "tools", new[] { "Write" }, "mcp_servers", servers.Keys.Select(name => Map("name", name, "status", "pending")).ToArray()));
         if (!account.ContainsKey("email")) { Result(false, "Not logged in · Please run /login"); return; }
 
         // The user's own words come before the drawing context and the list of attached files.
@@ -106,15 +107,27 @@ static class Program
         var file = Regex.Match(own, @"\bwrite\s+([\w.-]+\w)", RegexOptions.IgnoreCase);
         var tool = file.Success ? Map("type", "tool_use", "id", "toolu_" + Id(), "name", "Write",
             "input", Map("file_path", Path.Combine(Environment.CurrentDirectory, file.Groups[1].Value), "content", own + "\n")) : null;
-        if (!Say(Reply(own, prompt, pictures) + (file.Success ? " I will write " + file.Groups[1].Value + "." : ""), tool)) return;
+        // Asked about the model's objects, it lists them through the first RhinoMCP server it was given.
+        string rhino = "";
+        if (servers.Count > 0 && Regex.IsMatch(own, @"\bobjects\b", RegexOptions.IgnoreCase))
+        {
+            var call = Map("type", "tool_use", "id", "toolu_" + Id(), "name", "mcp__" + servers.Keys.First() + "__list_objects", "input", Map());
+            if (!Say("Let me list the model's objects.", call)) return;
+            string listed = ListObjects(Text(servers.Values.First(), "url"), out bool failed);
+            Emit(Map("type", "user", "parent_tool_use_id", null, "session_id", session, "message", Map("role", "user", "content", new object[] {
+                Map("type", "tool_result", "tool_use_id", call["id"], "is_error", failed, "content", listed) })));
+            rhino = failed ? " RhinoMCP failed: " + listed : " RhinoMCP lists " + Count(listed == "no objects" ? 0 : listed.Split('\n').Length, "object") + ".";
+        }
+        if (!Say(Reply(own, prompt, pictures) + rhino + (file.Success ? " I will write " + file.Groups[1].Value + "." : ""), tool)) return;
         if (tool != null)
         {
             var input = Sub(tool, "input");
             string refusal = mode == "plan" ? "Plan mode does not write files." : null;
             if (refusal == null && mode != "acceptEdits" && mode != "bypassPermissions" && !allowed.Contains("Write"))
             {
-                // Asks, then waits for the answer; an interrupt or the end of input stops waiting.
-                string ask = "ask_" + Id();
+                // Asks (numbered in order, so a host can answer by id), then waits for the answer; an
+                // interrupt or the end of input stops waiting.
+                string ask = "ask_" + ++asks;
                 Emit(Map("type", "control_request", "request_id", ask, "request", Map("subtype", "can_use_tool", "tool_name", "Write", "input", input, "tool_use_id", tool["id"])));
                 Dictionary<string, object> answer;
                 lock (answers) { while (!answers.TryGetValue(ask, out answer) && !interrupted && !ended) Monitor.Wait(answers); answers.Remove(ask); }
@@ -141,7 +154,7 @@ static class Program
     static string Reply(string own, string prompt, int pictures)
     {
         var words = own.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
-        var parts = new List<string> { "You wrote " + Count(words.Length, "word") + ": \"" + string.Join(" ", words.Take(8)) + (words.Length > 8 ? " …" : "") + "\"." };
+        var parts = new List<string> { "You wrote " + Count(words.Length, "word") + ": \"" + string.Join(" ", words) + "\"." };
         var context = Regex.Match(prompt, "<crayon_drawing_context>\n(.*)\n</crayon_drawing_context>", RegexOptions.Singleline);
         if (context.Success && json.DeserializeObject(context.Groups[1].Value) is Dictionary<string, object> snapshot)
             parts.Add("The drawing context holds " + Count(Items(snapshot, "sketches"), "sketch") + " in " + Count(Items(snapshot, "sketchGroups"), "group")
@@ -149,6 +162,25 @@ static class Program
         int files = Regex.Matches(Regex.Match(prompt, @"Files attached by the user.*\n((?:- .*\n?)+)").Groups[1].Value, "^- ", RegexOptions.Multiline).Count;
         if (files + pictures > 0) parts.Add(Count(files, "file") + " attached, " + Count(pictures, "picture") + " sent with the message.");
         return string.Join(" ", parts) + (effort.Length > 0 ? " (effort " + effort + ")" : "");
+    }
+
+    // Calls RhinoMCP's list_objects over MCP's JSON-RPC on HTTP: the text it answers, or why it failed.
+    static string ListObjects(string url, out bool failed)
+    {
+        failed = true;
+        try
+        {
+            using (var web = new WebClient())
+            {
+                web.Headers[HttpRequestHeader.ContentType] = "application/json";
+                web.UploadString(url, json.Serialize(Map("jsonrpc", "2.0", "id", 1, "method", "initialize", "params", Map("protocolVersion", "2025-03-26", "capabilities", Map(), "clientInfo", Map("name", "claude", "version", Version)))));
+                var reply = AsMap(json.DeserializeObject(web.UploadString(url, json.Serialize(Map("jsonrpc", "2.0", "id", 2, "method", "tools/call", "params", Map("name", "list_objects", "arguments", Map()))))));
+                if (reply.ContainsKey("error")) return Text(reply["error"], "message");
+                failed = false;
+                return string.Join("\n", ((Sub(reply, "result").TryGetValue("content", out var content) ? content as object[] : null) ?? new object[0]).Select(block => Text(block, "text")));
+            }
+        }
+        catch (Exception e) { return e.Message; }
     }
 
     // Streams one assistant message, text word by word and then the tool use, and repeats it

@@ -2,7 +2,8 @@
 // as CodexSession speaks it. No model runs: each reply is worked out from what it was sent (the
 // prompt's words, the counts in its crayon_drawing_context, its attachments, the thread, the
 // model and effort). A backticked command or "run" asks to run a command, and "write notes.txt"
-// a file change; each waits for the client's approval and then really runs or writes. Sign-in
+// a file change; each waits for the client's approval and then really runs or writes; "objects"
+// calls RhinoMCP's list_objects on the server it was given. Sign-in
 // finishes at once, as if the browser step were done. Threads and sign-in are kept in
 // CODEX_HOME (else ~/.codex) under stand-in names.
 using System;
@@ -11,6 +12,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -39,7 +41,7 @@ static class Program
     static readonly Dictionary<string, Conversation> loaded = new Dictionary<string, Conversation>();
     static readonly string home = Environment.GetEnvironmentVariable("CODEX_HOME") is string set && set.Length > 0 ? set : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".codex");
     static readonly bool windows = Path.DirectorySeparatorChar == '\\';
-    static string mcp = "";
+    static string mcp = "", server = "";
     static bool initialized;
     static int nextRequest, nextItem;
     static Turn active;
@@ -56,7 +58,11 @@ static class Program
         if (!args.Contains("app-server")) { Console.Error.WriteLine("This Codex stand-in serves only `codex app-server`."); return 2; }
         // -c mcp_servers.crayon_rhino={url="…",…} names the RhinoMCP endpoint.
         for (int i = 0; i + 1 < args.Length; i++)
-            if (args[i] == "-c" && args[i + 1].StartsWith("mcp_servers.")) mcp = Regex.Match(args[i + 1], "url=\"([^\"]*)\"").Groups[1].Value;
+            if (args[i] == "-c" && Regex.Match(args[i + 1], "^mcp_servers\\.([^=]+)=.*url=\"([^\"]*)\"") is var named && named.Success)
+            {
+                server = named.Groups[1].Value;
+                mcp = named.Groups[2].Value;
+            }
         var input = new StreamReader(Console.OpenStandardInput(), new UTF8Encoding(false));
         string line;
         while ((line = input.ReadLine()) != null)
@@ -169,6 +175,8 @@ static class Program
         Notify("item/completed", Event(turn, reasoning));
 
         var notes = new List<string>();
+        // Asked about the model's objects, it lists them through RhinoMCP when it has the server.
+        if (mcp.Length > 0 && Regex.IsMatch(words, @"\bobjects\b", RegexOptions.IgnoreCase)) notes.Add(ListObjects(turn));
         var command = Regex.Match(words, "`([^`]+)`");
         if (command.Success || Regex.IsMatch(words, @"\b(run|command)\b", RegexOptions.IgnoreCase)) notes.Add(RunCommand(turn, command.Success ? command.Groups[1].Value : windows ? "dir" : "ls"));
         var change = Regex.Match(words, @"\b(write|create|edit|save|update)\b.*?([\w-]+\.[A-Za-z0-9]{1,8})\b", RegexOptions.IgnoreCase | RegexOptions.Singleline);
@@ -226,6 +234,36 @@ static class Program
             item["status"] = (int)item["exitCode"] == 0 ? "completed" : "failed";
             var lines = ((string)item["aggregatedOutput"]).Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Length;
             note = "`" + command + "` " + ((int)item["exitCode"] == 0 ? "printed " + Count(lines, "line", "lines") + "." : "failed with exit code " + item["exitCode"] + ".");
+        }
+        Notify("item/completed", Event(turn, item));
+        return note;
+    }
+
+    // Calls RhinoMCP's list_objects over MCP's JSON-RPC on HTTP, as an MCP tool call item.
+    static string ListObjects(Turn turn)
+    {
+        var item = Item("mcpToolCall", new Dictionary<string, object> { { "server", server }, { "tool", "list_objects" }, { "arguments", new Dictionary<string, object>() }, { "status", "inProgress" }, { "result", null }, { "error", null } });
+        Notify("item/started", Event(turn, item));
+        string note;
+        try
+        {
+            using (var web = new WebClient())
+            {
+                web.Headers[HttpRequestHeader.ContentType] = "application/json";
+                web.UploadString(mcp, json.Serialize(new Dictionary<string, object> { { "jsonrpc", "2.0" }, { "id", 1 }, { "method", "initialize" }, { "params", new Dictionary<string, object> { { "protocolVersion", "2025-03-26" }, { "capabilities", new Dictionary<string, object>() }, { "clientInfo", new Dictionary<string, object> { { "name", "codex" }, { "version", "0" } } } } } }));
+                var reply = Map(json.DeserializeObject(web.UploadString(mcp, json.Serialize(new Dictionary<string, object> { { "jsonrpc", "2.0" }, { "id", 2 }, { "method", "tools/call" }, { "params", new Dictionary<string, object> { { "name", "list_objects" }, { "arguments", new Dictionary<string, object>() } } } }))));
+                if (At(reply, "error") != null) throw new InvalidOperationException(Text(At(Map(At(reply, "error")), "message")));
+                item["result"] = At(reply, "result");
+                item["status"] = "completed";
+                var listed = string.Join("\n", List(At(Map(item["result"]), "content")).Select(block => Text(At(Map(block), "text"))));
+                note = "RhinoMCP lists " + Count(listed == "no objects" ? 0 : listed.Split('\n').Length, "object", "objects") + ".";
+            }
+        }
+        catch (Exception exception)
+        {
+            item["error"] = new Dictionary<string, object> { { "message", exception.Message } };
+            item["status"] = "failed";
+            note = "RhinoMCP failed: " + exception.Message;
         }
         Notify("item/completed", Event(turn, item));
         return note;
