@@ -150,7 +150,8 @@ static class Program
         Result(true, "");
     }
 
-    // What the reply says: the prompt's words, the counts in its drawing context and its attachments.
+    // What the reply says: the prompt's words, the counts in its drawing context and its attachments,
+    // and the model and effort answering.
     static string Reply(string own, string prompt, int pictures)
     {
         var words = own.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
@@ -161,7 +162,7 @@ static class Program
                 + " and " + Count(Items(snapshot, "comments"), "comment") + " in " + Count(Items(snapshot, "commentGroups"), "group") + ".");
         int files = Regex.Matches(Regex.Match(prompt, @"Files attached by the user.*\n((?:- .*\n?)+)").Groups[1].Value, "^- ", RegexOptions.Multiline).Count;
         if (files + pictures > 0) parts.Add(Count(files, "file") + " attached, " + Count(pictures, "picture") + " sent with the message.");
-        return string.Join(" ", parts) + (effort.Length > 0 ? " (effort " + effort + ")" : "");
+        return string.Join(" ", parts) + " (" + Resolved() + (effort.Length > 0 ? ", effort " + effort : "") + ")";
     }
 
     // Calls RhinoMCP's list_objects over MCP's JSON-RPC on HTTP: the text it answers, or why it failed.
