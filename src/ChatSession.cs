@@ -105,7 +105,7 @@ namespace RhinoSketchingTool
                 var target = queue = new ConcurrentQueue<object>();
                 lock (errors) { errors.Clear(); }
                 new Thread(() => CodexSession.Read(started, target)) { IsBackground = true, Name = "crayon-claude" }.Start();
-                new Thread(() => ReadErrors(started)) { IsBackground = true, Name = "crayon-claude-errors" }.Start();
+                new Thread(() => CodexSession.ReadErrors(started, errors)) { IsBackground = true, Name = "crayon-claude-errors" }.Start();
                 // The reply carries the model list and the account.
                 Control("initialize");
                 return true;
@@ -244,17 +244,6 @@ namespace RhinoSketchingTool
             // whole session.
             try { if (process == null) return; var bytes = Encoding.UTF8.GetBytes(Json.Write(message) + "\n"); process.StandardInput.BaseStream.Write(bytes, 0, bytes.Length); process.StandardInput.BaseStream.Flush(); }
             catch (Exception exception) { Transcript.AddNotice("Claude Code stopped responding: " + exception.Message, true); Close(); }
-        }
-
-        void ReadErrors(Process source)
-        {
-            try
-            {
-                string line;
-                while ((line = source.StandardError.ReadLine()) != null)
-                    lock (errors) { errors.Enqueue(line); while (errors.Count > 12) errors.Dequeue(); }
-            }
-            catch (Exception) { }
         }
 
         public bool Poll(int budget = 400)

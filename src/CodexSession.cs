@@ -105,7 +105,7 @@ namespace RhinoSketchingTool
                 // exit notice.
                 lock (errors) { errors.Clear(); }
                 new Thread(() => Read(started, target)) { IsBackground = true, Name = "crayon-codex" }.Start();
-                new Thread(() => ReadErrors(started)) { IsBackground = true, Name = "crayon-codex-errors" }.Start();
+                new Thread(() => ReadErrors(started, errors)) { IsBackground = true, Name = "crayon-codex-errors" }.Start();
                 // Nothing else is sent until this reply sets initialized. Sending, login and reads
                 // all wait on it.
                 Request("initialize", new Dictionary<string, object> {
@@ -290,7 +290,8 @@ namespace RhinoSketchingTool
             catch (Exception) { target.Enqueue(-1); }
         }
 
-        void ReadErrors(Process source)
+        /// <summary>Keeps the last 12 lines of the CLI's standard error. Static, as Read is.</summary>
+        internal static void ReadErrors(Process source, Queue<string> errors)
         {
             try
             {
