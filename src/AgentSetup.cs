@@ -635,7 +635,7 @@ namespace RhinoSketchingTool
             }
 
             string found = dialog.FileName;
-            if (ClaudeCli.Command(found) == null)
+            if (ClaudeCli.Command(found, Provider != "codex") == null)
             {
                 Session.Transcript.AddNotice(found + " cannot start " + Label + ". Choose its executable from your installation.", true);
                 return;

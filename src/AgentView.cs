@@ -134,10 +134,10 @@ namespace RhinoSketchingTool
       // the key as handled even when only one of them pastes.
       e.Handled = true;
       int now = Environment.TickCount;
-      // TickCount is a signed millisecond counter that wraps. Unchecked int subtraction still
-      // gives the true elapsed time across the wrap, so a 150 ms window never blocks a paste for
-      // long.
-      if (now - pastedAt < 150) return; // both phases saw the key - paste once
+      // TickCount is a signed millisecond counter that wraps, and is negative for half of each
+      // wrap. Unchecked subtraction read as unsigned still gives the true elapsed time across the
+      // wrap, so a 150 ms window never blocks a paste for long, nor a first paste while negative.
+      if ((uint)(now - pastedAt) < 150) return; // both phases saw the key - paste once
       pastedAt = now;
       Eto.Forms.Application.Instance.AsyncInvoke(Paste);
     }

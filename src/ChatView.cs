@@ -372,6 +372,8 @@ namespace RhinoSketchingTool
             if (!ReferenceEquals(transcript, listed))
             {
                 listed = transcript;
+                // The welcome goes with the list, so an empty new transcript shows it again.
+                emptyShown = null;
                 Clear();
             }
 
@@ -394,6 +396,8 @@ namespace RhinoSketchingTool
                 if (!rows.TryGetValue(entry.Id, out var row))
                 {
                     rows[entry.Id] = row = Make(entry);
+                    // An approval answered before the list was rebuilt shows its answer, not its buttons.
+                    row.Update(entry);
                     list.Items.Add(new StackLayoutItem(row.Control, HorizontalAlignment.Stretch));
                     row.Shown = shown;
                     appended = true;

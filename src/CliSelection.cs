@@ -35,8 +35,8 @@ namespace RhinoSketchingTool
 
         // The command line running the executable at a path, or null when nothing
         // there can run Claude Code: a claude.exe, or an npm install's claude.cmd
-        // or claude.bat shim.
-        public static string[] Command(string path)
+        // or claude.bat shim. Another CLI's shim (claude false) runs only its own target.
+        public static string[] Command(string path, bool claude = true)
         {
             // Any failure here, such as invalid path characters, means "cannot run": the result is
             // null and nothing is thrown.
@@ -46,15 +46,15 @@ namespace RhinoSketchingTool
                 string extension = Path.GetExtension(path).ToLowerInvariant();
                 // Any other extension returns null.
                 if (extension == ".exe") return new[] { path };
-                if (extension == ".cmd" || extension == ".bat") return FromNpmShim(path);
+                if (extension == ".cmd" || extension == ".bat") return FromNpmShim(path, claude);
             }
             catch (Exception) { }
             return null;
         }
 
-        // A Windows npm install: the program the shim names, else the package's
-        // claude.exe, else its cli.js run by node.exe.
-        private static string[] FromNpmShim(string shim)
+        // A Windows npm install: the program the shim names, else (for Claude Code
+        // only) the package's claude.exe, else its cli.js run by node.exe.
+        private static string[] FromNpmShim(string shim, bool claude)
         {
             // The root of a drive gives a null directory; "" keeps Path.Combine from throwing.
             string folder = Path.GetDirectoryName(shim) ?? "";
@@ -62,6 +62,7 @@ namespace RhinoSketchingTool
             // Fallbacks in priority order: bin\claude.exe, claude.exe, then cli.js, which needs
             // node.
             var native = new List<string> { Path.Combine(bundled, "bin", "claude.exe"), Path.Combine(bundled, "claude.exe"), Path.Combine(bundled, "cli.js") };
+            if (!claude) native.Clear();
             string node = Path.Combine(folder, "node.exe");
 
             try
@@ -232,11 +233,11 @@ namespace RhinoSketchingTool
         }
 
         // TryParse, not Version(string): a name that is no version ranks last instead of throwing.
-        private static Version VersionIn(string name)
+        internal static Version VersionIn(string name)
         {
-            // 2–4 numeric parts, as Version requires, either at the start or after "claude-code-".
-            // Example: "anthropic.claude-code-2.1.3-win32-x64" gives 2.1.3.
-            Match match = Regex.Match(name, @"(?:^|claude-code-)(\d+(?:\.\d+){1,3})");
+            // 2–4 numeric parts, as Version requires, either at the start or after "claude-code-"
+            // or Codex's "chatgpt-". Example: "anthropic.claude-code-2.1.3-win32-x64" gives 2.1.3.
+            Match match = Regex.Match(name, @"(?:^|claude-code-|chatgpt-)(\d+(?:\.\d+){1,3})");
             return match.Success && Version.TryParse(match.Groups[1].Value, out Version version)
                 ? version : new Version(0, 0);
         }
@@ -273,7 +274,7 @@ namespace RhinoSketchingTool
 
     /// <summary>
     /// Candidates go into one flat list, and ClaudeCli.Command decides what runs, so only .exe,
-    /// .cmd and .bat files qualify.
+    /// .cmd and .bat files qualify, and a shim runs only its own target.
     /// </summary>
     internal static class CodexCli
     {
@@ -328,9 +329,9 @@ namespace RhinoSketchingTool
                 {
                     string extensions = Path.Combine(home, editor, "extensions");
                     if (!Directory.Exists(extensions)) continue;
-                    // Ordered by name text, not by version number: "…-0.9" sorts before "…-0.10".
+                    // Newest version first: "…-0.10" goes before "…-0.9".
                     foreach (string extension in Directory.GetDirectories(extensions, "openai.chatgpt-*")
-                        .OrderByDescending(path => path, StringComparer.OrdinalIgnoreCase))
+                        .OrderByDescending(path => ClaudeCli.VersionIn(Path.GetFileName(path))))
                     {
                         // For each extension, the x86_64 build is tried before the aarch64 build.
                         candidates.Add(Path.Combine(extension, "bin", "windows-x86_64", "codex.exe"));
@@ -344,7 +345,7 @@ namespace RhinoSketchingTool
             // harmless.
             foreach (string candidate in candidates)
             {
-                string[] command = ClaudeCli.Command(candidate);
+                string[] command = ClaudeCli.Command(candidate, false);
                 if (command != null) return command;
             }
             return null;

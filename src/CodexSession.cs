@@ -111,7 +111,8 @@ namespace RhinoSketchingTool
                 Request("initialize", new Dictionary<string, object> {
                     { "clientInfo", new Dictionary<string, object> { { "name", "crayon_rhino" }, { "title", "Crayon for Rhino" }, { "version", typeof(CodexSession).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>().InformationalVersion } } },
                     { "capabilities", new Dictionary<string, object> { { "experimentalApi", false }, { "requestAttestation", false } } } });
-                return true;
+                // A failed write has closed the session already.
+                return process != null;
             }
             catch (Exception exception) { MissingCli = exception is LaunchException; if (!quiet) Transcript.AddNotice("Codex could not start: " + exception.Message, true); Close(); return false; }
         }

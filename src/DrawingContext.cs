@@ -42,16 +42,16 @@ namespace RhinoSketchingTool.UI
                     && !SketchController.ViewGone(doc, obj.Attributes))
                     sketches.Add(AnnotationGroups.GroupOf(layers, obj.Attributes));
             }
-            // Hidden and locked dots are included, so a comment the user has hidden still counts
+            // Hidden and locked points are included, so a comment the user has hidden still counts
             // when its group is checked.
             var settings = new Rhino.DocObjects.ObjectEnumeratorSettings
             {
-                ObjectTypeFilter = Rhino.DocObjects.ObjectType.TextDot,
+                ObjectTypeFilter = Rhino.DocObjects.ObjectType.Point,
                 HiddenObjects = true, NormalObjects = true, LockedObjects = true, VisibleFilter = false
             };
             foreach (var obj in doc.Objects.GetObjectList(settings))
             {
-                // Only text dots tagged as comments are counted; any other text dot is skipped.
+                // Only points tagged as comments are counted; any other point is skipped.
                 // Capture uses the same tag test, and the two must stay in step.
                 if (obj.Attributes.GetUserString("SketchingTool.Comment") == null) continue;
                 // Comments are not filtered by ViewGone; only sketches are.
@@ -116,7 +116,7 @@ namespace RhinoSketchingTool.UI
             }
             var settings = new Rhino.DocObjects.ObjectEnumeratorSettings
             {
-                ObjectTypeFilter = Rhino.DocObjects.ObjectType.TextDot,
+                ObjectTypeFilter = Rhino.DocObjects.ObjectType.Point,
                 HiddenObjects = true, NormalObjects = true, LockedObjects = true, VisibleFilter = false
             };
             foreach (var obj in doc.Objects.GetObjectList(settings))

@@ -39,11 +39,13 @@ namespace RhinoSketchingTool
         public static object Parse(string text)
         {
             // The text must hold exactly one value plus whitespace; trailing content gives null.
-            // Truncated input throws IndexOutOfRangeException from indexing, which also becomes
-            // null, so a bad document and the text "null" both return null.
+            // Truncated input throws IndexOutOfRangeException from indexing, or
+            // ArgumentOutOfRangeException from a cut \u escape, which also become null, so a bad
+            // document and the text "null" both return null.
             try { int at = 0; object value = Value(text, ref at); Blank(text, ref at); return at == text.Length ? value : null; }
             catch (FormatException) { return null; }
             catch (IndexOutOfRangeException) { return null; }
+            catch (ArgumentOutOfRangeException) { return null; }
         }
 
         private static void Blank(string text, ref int at) { while (at < text.Length && char.IsWhiteSpace(text[at])) at++; }

@@ -71,6 +71,8 @@ namespace RhinoSketchingTool
                 RhinoDoc.EndOpenDocument += OnOpened;
                 RhinoDoc.CloseDocument += OnClosed;
                 AnnotationGroups.Changed += Changed;
+                // Turned off with the conduit; back on where strokes are still selectable.
+                hairlines.Enabled = selectable;
             }
             else
             {

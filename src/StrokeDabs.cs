@@ -122,9 +122,10 @@ namespace RhinoSketchingTool
                     ? paint.Hardness
                     : paint.Hardnesses[at] + (paint.Hardnesses[edgeIndex] - paint.Hardnesses[at]) * t;
 
-                // The size level for this width, dithered between neighbouring levels.
-                var index = (int)Math.Floor(Math.Log(width / widest) / Math.Log(LevelStep) +
-                                            Toss(-1 - dab));
+                // The size level for this width, dithered between neighbouring levels. Capped before
+                // the cast, so a zero width (an infinite level) takes the narrowest.
+                var index = (int)Math.Min(MaxLevels - 1, Math.Floor(Math.Log(width / widest) / Math.Log(LevelStep) +
+                                            Toss(-1 - dab)));
                 if (index < 0) index = 0;
                 if (index > MaxLevels - 1) index = MaxLevels - 1;
                 // Kept below 1 so Log(1 - wanted) in Dab stays finite.

@@ -80,7 +80,7 @@ namespace RhinoSketchingTool
             if (b.Length < 4 || points.Length < 4 || points.Length % 4 != 0) return null;
             if (!Number(b[0], out var opacity) || !Number(b[1], out var hardness) ||
                 !Number(b[2], out var widest) || !Number(b[3], out var pixelsPerUnit) ||
-                widest <= 0 || pixelsPerUnit <= 0) return null;
+                widest < 0 || pixelsPerUnit <= 0) return null;
 
             var count = points.Length / 4;
             var paint = new StrokePaint

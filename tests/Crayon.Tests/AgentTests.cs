@@ -128,30 +128,32 @@ namespace Crayon.Tests
             }
 
             [Theory]
-            [InlineData("claude", "Claude Code", "Claude", "Opus", "Edit files automatically", "(stand-in-opus, effort low)")]
-            [InlineData("codex", "Codex", "ChatGPT", "Stand-in Codex Mini", "Edit workspace files", "stand-in-codex-mini at low effort")]
-            public void PlainChatWithoutWebView(string provider, string label, string account, string model, string mode, string reply)
+            [InlineData("claude", "Claude Code", "Claude", "Opus", "Edit files automatically", "(stand-in-opus, effort low)", "Codex")]
+            [InlineData("codex", "Codex", "ChatGPT", "Stand-in Codex Mini", "Edit workspace files", "stand-in-codex-mini at low effort", "Claude Code")]
+            public void PlainChatWithoutWebView(string provider, string label, string account, string model, string mode, string reply, string other)
             {
                 string Type(string text) => "type " + text + "\nkey Return\nwait 1200\n";
                 string output = Start.Run(On + Stroke + "click Agent\nwait 300\nclick " + label + "\nwait 500\npanel\nfile " + Path.Combine(Here, provider + ".exe")
                     + "\nclick Locate " + label + "...\nwait 1500\nclick ⋯\nclick Sign in to " + account + "...\nwait 1500\n" + Attach + "click +\nwait 300\n"
                     + Type("write s.txt") + "click Stop\nwait 1000\n" + Type("write a.txt") + "click Deny\nwait 1000\n" + Type("write b.txt") + "click Allow\nwait 1000\n"
                     + Type("write c.txt") + "click For chat\nwait 1000\n" + "click " + model + "\nclick Effort: Low\nclick ⋯\nclick " + mode + "\nwait 300\n"
-                    + Type("write m.txt") + "click ⋯\npanel\nkey Escape\nclick ⋯\nclick Sign out\nwait 2000\nclick New\nwait 500\n"
+                    + Type("write m.txt") + "click " + other + "\nwait 500\nclick " + label + "\nwait 1500\nclick ⋯\npanel\nkey Escape\nclick ⋯\nclick Sign out\nwait 2000\nclick New\nwait 500\nclick New\nwait 500\n"
                     + "click Open Package Manager\nclick Retry RhinoMCP\nwait 300\npanel\n", "--no-webview", null, Missing(provider));
                 int second = output.IndexOf("SketchPanel", output.IndexOf("SketchPanel") + 1), third = output.LastIndexOf("SketchPanel");
                 string missing = output.Substring(0, second), chat = output.Substring(second, third - second), after = output.Substring(third);
                 Assert.Contains("Label \"" + label + " was not found on this computer.\"", missing);
                 Assert.Contains("Label \"Using " + label + " at ", chat);
                 Assert.Matches("Label \"write s.txt\\\\n\\\\nAttached: start.exe.config\"[\\s\\S]*No longer needed[\\s\\S]*Label \"Stopped.\"", chat);
+                // Listed again after the other provider, the answered approvals show their answers.
                 Assert.Matches("write a.txt\"[\\s\\S]*Label \"Denied\"[\\s\\S]*write b.txt\"[\\s\\S]*Label \"Allowed\"[\\s\\S]*write c.txt\"[\\s\\S]*Label \"Allowed\"", chat);
+                Assert.DoesNotContain("Button \"Allow\"", chat);
                 Assert.Contains("holds 1 sketch in 1 group", chat);
                 Assert.Matches("Label \"✓ [^\\n]*m.txt", chat);
                 Assert.Contains(reply, chat);
                 Assert.Contains("DropDown \"" + model + "\" of", chat);
                 Assert.Contains("DropDown \"Effort: Low\" of", chat);
                 Assert.Contains("ButtonMenuItem \"✓ " + mode + "\"", chat);
-                // Signed out, and a new chat shows only the welcome.
+                // Signed out, and a new chat shows only the welcome, again after another new chat.
                 Assert.Contains("Label \"Signed out\"", after);
                 Assert.Contains("Button \"Sign in to " + account + "...\"", after);
                 Assert.DoesNotContain("write", after);

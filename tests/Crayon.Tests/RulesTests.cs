@@ -9,7 +9,7 @@ using Xunit;
 namespace Crayon.Tests
 {
     // The rules the plug-in holds in pure code: JSON, the transcript, saved chats, shapes,
-    // efforts, the MCP arguments and the CLI quoting.
+    // efforts, the MCP arguments, the CLI quoting and finding, and the drawing context.
     public class RulesTests
     {
         [Fact]
@@ -29,6 +29,7 @@ namespace Crayon.Tests
             Assert.Null(Json.Parse("{\"a\":1} x"));
             Assert.Null(Json.Parse("[1,"));
             Assert.Null(Json.Parse("{\"a\" 1}"));
+            Assert.Null(Json.Parse("\"\\u00"));
         }
 
         [Fact]
@@ -176,6 +177,38 @@ namespace Crayon.Tests
             Assert.Equal("\"a b\"", ClaudeCli.Quote("a b"));
             Assert.Equal("\"a\\\\\\\"b\"", ClaudeCli.Quote("a\\\"b"));
             Assert.Equal("\"C:\\my dir\\\\\"", ClaudeCli.Quote("C:\\my dir\\"));
+        }
+
+        [Fact]
+        public void ANpmShimFallsBackToClaudeCodeOnlyForClaudeCode()
+        {
+            // Both shims name a script that cannot run (no node.exe), beside a Claude Code install.
+            string folder = Path.Combine(Path.GetTempPath(), "crayon-npm-" + Guid.NewGuid().ToString("N"));
+            string claude = Path.Combine(folder, "node_modules", "@anthropic-ai", "claude-code", "bin", "claude.exe");
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(claude));
+                File.WriteAllText(claude, "");
+                File.WriteAllText(Path.Combine(folder, "claude.cmd"), "\"%~dp0\\node_modules\\@anthropic-ai\\claude-code\\cli.js\" %*");
+                File.WriteAllText(Path.Combine(folder, "codex.cmd"), "\"%~dp0\\node_modules\\@openai\\codex\\bin\\codex.js\" %*");
+                Assert.Equal(new[] { claude }, ClaudeCli.Command(Path.Combine(folder, "claude.cmd")));
+                Assert.NotEqual(claude, CodexCli.Find(Path.Combine(folder, "codex.cmd"))?[0]);
+            }
+            finally { Directory.Delete(folder, true); }
+        }
+
+        [Fact]
+        public void DrawingContextGivesEachCommentItsPoint()
+        {
+            // A comment as SketchController adds one: a point tagged with its number and text.
+            Rhino.Host.Start(Path.Combine(Path.GetTempPath(), "crayon-rules-" + Guid.NewGuid().ToString("N")), false);
+            var doc = Rhino.RhinoDoc.ActiveDoc;
+            var attributes = new Rhino.DocObjects.ObjectAttributes();
+            attributes.SetUserString("SketchingTool.Comment", "1");
+            attributes.SetUserString("SketchingTool.CommentText", "taller");
+            doc.Objects.AddPoint(new Point3d(1, 2, 3), attributes);
+            Assert.Equal(new[] { 0, 1 }, RhinoSketchingTool.UI.DrawingContext.GroupCounts(doc));
+            Assert.Contains("\"text\":\"taller\",\"point\":[1,2,3]", RhinoSketchingTool.UI.DrawingContext.Build(doc));
         }
 
         private static Dictionary<string, object> Line(string json) => Json.Map(Json.Parse(json));
