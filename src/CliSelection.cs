@@ -61,8 +61,7 @@ namespace RhinoSketchingTool
             string bundled = Path.Combine(folder, "node_modules", "@anthropic-ai", "claude-code");
             // Fallbacks in priority order: bin\claude.exe, claude.exe, then cli.js, which needs
             // node.
-            var native = new List<string> { Path.Combine(bundled, "bin", "claude.exe"), Path.Combine(bundled, "claude.exe"), Path.Combine(bundled, "cli.js") };
-            if (!claude) native.Clear();
+            var native = claude ? new List<string> { Path.Combine(bundled, "bin", "claude.exe"), Path.Combine(bundled, "claude.exe"), Path.Combine(bundled, "cli.js") } : new List<string>();
             string node = Path.Combine(folder, "node.exe");
 
             try

@@ -127,7 +127,6 @@ namespace RhinoSketchingTool
                 var index = (int)Math.Min(MaxLevels - 1, Math.Floor(Math.Log(width / widest) / Math.Log(LevelStep) +
                                             Toss(-1 - dab)));
                 if (index < 0) index = 0;
-                if (index > MaxLevels - 1) index = MaxLevels - 1;
                 // Kept below 1 so Log(1 - wanted) in Dab stays finite.
                 var wanted = Math.Min(0.995, paint.Opacity * flow);
 
