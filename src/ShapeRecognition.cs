@@ -98,8 +98,8 @@ namespace RhinoSketchingTool
             // The mean distance to the nearest box edge, as a fraction of the shorter side, must
             // be under 5.5%.
             bool rectangular = frameOff < 0.055;
-            foreach (var side in near)
-                rectangular &= side < Math.Max(8, span * 0.2);
+            foreach (var distance in near)
+                rectangular &= distance < Math.Max(8, span * 0.2);
             int sense = turn < 0 ? -1 : 1;
             if (rectangular)
             {
@@ -111,14 +111,14 @@ namespace RhinoSketchingTool
                         first = k;
                 for (int i = 0; i <= 64; i++)
                 {
-                    double span2 = i * 4.0 / 64;
+                    double along = i * 4.0 / 64;
                     // There are 16 steps to a side. Capping at 3 keeps the last step on the fourth
                     // side with a fraction of 1, which closes the outline at the first corner.
-                    int side = Math.Min(3, (int)span2);
+                    int side = Math.Min(3, (int)along);
                     // Adding 8 keeps the index non-negative when the sense is -1.
                     var from = corner[(first + sense * side + 8) % 4];
                     var to = corner[(first + sense * (side + 1) + 8) % 4];
-                    result.Add(from + (to - from) * (span2 - side));
+                    result.Add(from + (to - from) * (along - side));
                 }
             }
             else if (circleOff < 0.12 && Math.Abs(turn) > width * height)

@@ -458,10 +458,10 @@ namespace RhinoSketchingTool
                 Point2d from = screen[i].Value;
                 Vector2d segment = screen[i + 1].Value - from;
                 Vector2d to_pointer = pointer - from;
-                Double length = segment.X * segment.X + segment.Y * segment.Y;
+                Double lengthSquared = segment.X * segment.X + segment.Y * segment.Y;
                 // The pointer's projection onto the segment, clamped to its ends. Segments with an
                 // end behind the camera were skipped above.
-                Double along = length > 0 ? (to_pointer.X * segment.X + to_pointer.Y * segment.Y) / length : 0;
+                Double along = lengthSquared > 0 ? (to_pointer.X * segment.X + to_pointer.Y * segment.Y) / lengthSquared : 0;
                 along = Math.Max(0, Math.Min(1, along));
                 if ((from + segment * along).DistanceTo(pointer) < radius) return true;
             }

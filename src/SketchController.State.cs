@@ -392,12 +392,12 @@ namespace RhinoSketchingTool
             // Direction and up are compared as unit vectors.
             if ((direction - saved_direction).Length > 1e-7 || (up - saved_up).Length > 1e-7) return false;
 
-            Double left, right, bottom, top, origin, far;
-            if (!viewport.GetFrustum(out left, out right, out bottom, out top, out origin, out far)) return false;
+            Double left, right, bottom, top, near, far;
+            if (!viewport.GetFrustum(out left, out right, out bottom, out top, out near, out far)) return false;
             // In perspective the frustum sizes are divided by the near distance, so the view angle
             // is compared rather than where the near plane lies. In parallel views the sizes are
             // compared directly.
-            Double range = viewport.IsParallelProjection ? 1 : origin;
+            Double range = viewport.IsParallelProjection ? 1 : near;
             Double saved_range = saved.IsParallelProjection ? 1 : saved.FrustumNear;
             // A zero, negative or NaN range fails the match.
             if (!(range > 0) || !(saved_range > 0)) return false;
@@ -456,7 +456,7 @@ namespace RhinoSketchingTool
             if (clean == null) return;
 
             Point3d[] cut = new Point3d[clean.Length];
-            Double[] lengths = new Double[clean.Length];
+            Double[] places = new Double[clean.Length];
             for (Int32 i = 0; i < clean.Length; i++)
             {
                 Point pixel = new Point((int)Math.Round(clean[i].X), (int)Math.Round(clean[i].Y));
@@ -469,11 +469,11 @@ namespace RhinoSketchingTool
                 // Maps each new point to a fractional index along the original points, so the
                 // pressures can be resampled. 10 original points and 4 new ones give 0, 3, 6 and
                 // 9.
-                lengths[i] = (Double)i * (points.Length - 1) / (clean.Length - 1);
+                places[i] = (Double)i * (points.Length - 1) / (clean.Length - 1);
             }
 
             points = cut;
-            paint = paint.At(lengths);
+            paint = paint.At(places);
         }
 
         /// <summary>
@@ -490,10 +490,10 @@ namespace RhinoSketchingTool
 
         private static Hit HitPlane(RhinoViewport viewport, Line line, Plane plane)
         {
-            Vector3d headingSize = line.Direction; headingSize.Unitize();
+            Vector3d direction = line.Direction; direction.Unitize();
             // A ray nearly parallel to the plane is refused, since its hit would be far off and
             // unsteady.
-            if (Math.Abs(headingSize * plane.Normal) < GrazingLimit) return null;
+            if (Math.Abs(direction * plane.Normal) < GrazingLimit) return null;
             double parameter;
             if (!Intersection.LinePlane(line, plane, out parameter)) return null;
             Point3d point = line.PointAt(parameter);
@@ -532,10 +532,9 @@ namespace RhinoSketchingTool
             // The normal from the brep where there is one, else from the mesh, else facing the camera.
             if (nearest.Brep != null)
             {
-                Vector3d size = nearest.Box.Diagonal;
                 // The closest-point search reaches up to 5% of the box diagonal, and at least
                 // 1e-6.
-                Double precision = Math.Max(size.Length * 0.05, 1e-6);
+                Double precision = Math.Max(nearest.Box.Diagonal.Length * 0.05, 1e-6);
                 Vector3d normal;
                 Point3d on;
                 ComponentIndex part;
@@ -554,12 +553,9 @@ namespace RhinoSketchingTool
                 foreach (Mesh part in nearest.Meshes)
                 {
                     if (part == null) continue;
-                    Mesh mesh = part;
-                    Point3d at = hit.Point;
-                    Vector3d size = nearest.Box.Diagonal;
                     Vector3d normal;
                     Point3d on;
-                    if (mesh.ClosestPoint(at, out on, out normal, size.Length * 0.01) >= 0)
+                    if (part.ClosestPoint(hit.Point, out on, out normal, nearest.Box.Diagonal.Length * 0.01) >= 0)
                     {
                         hit.Normal = normal;
                         break;
@@ -732,17 +728,17 @@ namespace RhinoSketchingTool
         private void ParkPlanes(RhinoDoc doc, Boolean park)
         {
             if (borrowed.Count == 0 || doc == null) return;
-            foreach (RhinoViewport view in Viewports(doc))
+            foreach (RhinoViewport viewport in Viewports(doc))
             {
                 BorrowedPlane carried;
                 // Parked keeps a plane from being parked or restored twice.
-                if (!borrowed.TryGetValue(view.Id, out carried) || carried.Parked == park) continue;
+                if (!borrowed.TryGetValue(viewport.Id, out carried) || carried.Parked == park) continue;
                 if (park)
                 {
-                    if (!Same(view.ConstructionPlane(), carried.Moved)) continue;   // already put on something: leave it
-                    view.SetConstructionPlane(carried.Before);
+                    if (!Same(viewport.ConstructionPlane(), carried.Moved)) continue;   // already put on something: leave it
+                    viewport.SetConstructionPlane(carried.Before);
                 }
-                else MovePlane(view, carried.Moved);
+                else MovePlane(viewport, carried.Moved);
                 carried.Parked = park;
             }
         }

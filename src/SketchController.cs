@@ -278,10 +278,10 @@ namespace RhinoSketchingTool
                 // Stored as "sketch <id>" or "object <id>". Any other first word with a valid id
                 // is read as an object link, and anything malformed leaves the comment unlinked.
                 String[] link = (attributes.GetUserString(CommentOnKey) ?? "").Split(' ');
-                Guid into;
-                if (link.Length == 2 && Guid.TryParse(link[1], out into))
+                Guid linked;
+                if (link.Length == 2 && Guid.TryParse(link[1], out linked))
                 {
-                    if (link[0] == "sketch") comment.Sketch = into; else comment.Object = into;
+                    if (link[0] == "sketch") comment.Sketch = linked; else comment.Object = linked;
                 }
 
                 String[] image = (attributes.GetUserString(CommentImageKey) ?? "").Split(';');
@@ -361,7 +361,7 @@ namespace RhinoSketchingTool
             Aim aim = null;
             // A sketch counts as under the pointer within 14 pixels at scale 1. Reach shrinks to
             // each closer hit, so the nearest segment wins.
-            double reach = 14 * Toolbar.Scale(view);
+            double reach = CommentSnap * Toolbar.Scale(view);
 
             foreach (Stroke stroke in scene.Strokes)
             {
@@ -544,16 +544,16 @@ namespace RhinoSketchingTool
 
             // While a comment is being written, no label or aim is tracked.
             Comment under = writing == null ? LabelAt(view, point) : null;
-            Aim aspect = Tool == SketchTool.Comment && under == null && writing == null ? AimAt(view, point) : null;
+            Aim next = Tool == SketchTool.Comment && under == null && writing == null ? AimAt(view, point) : null;
             Guid comment = under != null ? under.Id : Guid.Empty;
 
             // Counted as unchanged when the aim kept its view, moved less than half a pixel, and
             // kept its chip and sketch. Otherwise every pointer move would redraw.
             bool unchanged = comment == overComment
-                && (aim == null) == (aspect == null)
-                && (aim == null || aim.View == aspect.View && aim.Screen.DistanceTo(aspect.Screen) < 0.5
-                    && aim.Chip == aspect.Chip && aim.Sketch == aspect.Sketch);
-            overComment = comment; aim = aspect;
+                && (aim == null) == (next == null)
+                && (aim == null || aim.View == next.View && aim.Screen.DistanceTo(next.Screen) < 0.5
+                    && aim.Chip == next.Chip && aim.Sketch == next.Sketch);
+            overComment = comment; aim = next;
             if (!unchanged) view.Redraw();
         }
 
@@ -581,8 +581,8 @@ namespace RhinoSketchingTool
             {
                 Comment comment = scene[i];
                 if (!comment.Visible) continue;
-                System.Drawing.RectangleF pill; System.Drawing.Point corner; LabelPicture plate;
-                if (LabelBox(view.ActiveViewport, doc, comment, scale, out pill, out corner, out plate)
+                System.Drawing.RectangleF pill; System.Drawing.Point corner; LabelPicture label;
+                if (LabelBox(view.ActiveViewport, doc, comment, scale, out pill, out corner, out label)
                     && pill.Contains(point))
                 {
                     return comment;
@@ -623,7 +623,7 @@ namespace RhinoSketchingTool
             String[] link = under ? LinkOf(doc, comment) : null;
             // The add-picture button appears only on the hovered comment, and only while the
             // comment tool is on.
-            Boolean canShift = under && active && Tool == SketchTool.Comment;
+            Boolean canAddImage = under && active && Tool == SketchTool.Comment;
 
             Boolean imaged = comment.Image.Length > 0 && comment.ImageWidth > 0 && comment.ImageHeight > 0;
             Double imageWidth = 0, imageHeight = 0, imageRoom = 0;
@@ -632,13 +632,13 @@ namespace RhinoSketchingTool
                 // The height left above the pill for the picture, in unscaled units: the anchor's
                 // height, less the lift, the pill and three 6-unit gaps. Example: an anchor at 400
                 // pixels at scale 1 gives 400 − 10 − 25 − 18 = 347.
-                Double bottom = anchor.Value.Y / scale - 10 - PillHeight - 6 - 6 - 6;
+                Double bottom = anchor.Value.Y / scale - LabelLift - PillHeight - ImageGap - ImageGap - ImageGap;
                 // The width left is the view's width less 8 units on each side.
                 ImageSize(comment, enlarged.Contains(comment.Id), size.Width / scale - 16, bottom, out imageWidth, out imageHeight);
                 // The picture's room in the label takes a 6-unit gap on each side of it.
-                imageRoom = imageHeight + 6 + 6;
+                imageRoom = imageHeight + ImageGap + ImageGap;
             }
-            LabelPicture label = LabelFor(comment, link, writingThis, scale, canShift, imageRoom);
+            LabelPicture label = LabelFor(comment, link, writingThis, scale, canAddImage, imageRoom);
             // The bitmap is placed so its anchor dot lands on the comment's screen point, rounded
             // to whole pixels.
             Double left = Math.Round(anchor.Value.X - label.AnchorX * scale);
@@ -1158,11 +1158,11 @@ namespace RhinoSketchingTool
             foreach (Comment comment in SceneOf(doc).Comments.ToArray())
             {
                 if (!comment.Visible) continue;
-                System.Drawing.RectangleF label; System.Drawing.Point corner; LabelPicture plate;
-                if (!LabelBox(view.ActiveViewport, doc, comment, scale, out label, out corner, out plate)) continue;
+                System.Drawing.RectangleF pill; System.Drawing.Point corner; LabelPicture label;
+                if (!LabelBox(view.ActiveViewport, doc, comment, scale, out pill, out corner, out label)) continue;
 
                 Point2d? anchor = ToScreen(view.ActiveViewport, comment.Point);
-                if (!label.Contains(point) && !(anchor.HasValue && anchor.Value.DistanceTo(new Point2d(point.X, point.Y)) < radius)) continue;
+                if (!pill.Contains(point) && !(anchor.HasValue && anchor.Value.DistanceTo(new Point2d(point.X, point.Y)) < radius)) continue;
 
                 var carrier = doc.Objects.FindId(comment.Id);
                 if (carrier == null) continue;
@@ -1205,12 +1205,12 @@ namespace RhinoSketchingTool
             // A comment not yet pinned is not in the document at all, so it is drawn here.
             if (beingWritten)
             {
-                LabelPlace drawing;
+                LabelPlace place;
                 // A comment with an Id was already drawn by the loop above.
-                if (writing.Id == Guid.Empty && PlaceLabel(e.Viewport, doc, writing, scale, out drawing))
+                if (writing.Id == Guid.Empty && PlaceLabel(e.Viewport, doc, writing, scale, out place))
                 {
-                    e.Display.DrawBitmap(drawing.Label.Bitmap, drawing.Corner.X, drawing.Corner.Y);
-                    if (drawing.HasImage) PaintCommentImage(e, doc, writing, drawing, scale);
+                    e.Display.DrawBitmap(place.Label.Bitmap, place.Corner.X, place.Corner.Y);
+                    if (place.HasImage) PaintCommentImage(e, doc, writing, place, scale);
                 }
                 // The editor follows the pill once the frame is drawn.
                 Eto.Forms.Application.Instance.AsyncInvoke(delegate { PlaceEditor(false); });
@@ -1220,9 +1220,9 @@ namespace RhinoSketchingTool
             if (active && Tool == SketchTool.Comment && aim != null && aim.View == view.RuntimeSerialNumber
                 && view.ActiveViewportID == e.Viewport.Id)
             {
-                LabelPicture pulsar = GhostFor(aim.Sketch != Guid.Empty, aim.Chip, scale);
-                e.Display.DrawBitmap(pulsar.Bitmap, (int)Math.Round(aim.Screen.X - pulsar.AnchorX * scale),
-                    (int)Math.Round(aim.Screen.Y - pulsar.AnchorY * scale));
+                LabelPicture ghost = GhostFor(aim.Sketch != Guid.Empty, aim.Chip, scale);
+                e.Display.DrawBitmap(ghost.Bitmap, (int)Math.Round(aim.Screen.X - ghost.AnchorX * scale),
+                    (int)Math.Round(aim.Screen.Y - ghost.AnchorY * scale));
             }
         }
 
@@ -1255,9 +1255,9 @@ namespace RhinoSketchingTool
                 var text = Picture.Text(words, 11.5, System.Windows.FontWeights.SemiBold, Picture.Ink, MaxTextWidth);
                 var number = Picture.Text(comment.Number.ToString(System.Globalization.CultureInfo.InvariantCulture), 10.5, System.Windows.FontWeights.Bold, White);
                 // While writing, the text area takes the editor's fixed width.
-                Double lightWidth = beingWritten ? WritingWidth : Math.Ceiling(text.WidthIncludingTrailingWhitespace);
+                Double textWidth = beingWritten ? WritingWidth : Math.Ceiling(text.WidthIncludingTrailingWhitespace);
                 // 3 + disc + gap + text + end padding. While writing: 3 + 19 + 6 + 170 + 10 = 208.
-                Double baseWidth = 3 + DiscSize + PillGap + lightWidth + PillEnd;
+                Double baseWidth = 3 + DiscSize + PillGap + textWidth + PillEnd;
 
                 Double pillWidth = baseWidth + (addImage ? AddImageRoom : 0);
                 var kind = link == null ? null : Picture.Text(link[0], 10.5, System.Windows.FontWeights.Medium, White);
@@ -1274,14 +1274,14 @@ namespace RhinoSketchingTool
                 // 22 + 16 = 268 and the left is (268 − 208) / 2 = 30, so the anchor at 134 sits
                 // under the middle of the base part.
                 Double pillLeft = (width - baseWidth) / 2;
-                Double picture = pillTop + PillHeight + LabelLift + 5 + PictureMargin;
+                Double height = pillTop + PillHeight + LabelLift + 5 + PictureMargin;
                 var pill = new System.Windows.Rect(pillLeft, pillTop, pillWidth, PillHeight);
                 var anchor = new System.Windows.Point(width / 2, pillTop + PillHeight + LabelLift);
                 // The add button sits at the pill's right end, overlapping the end padding.
-                var add = addImage ? new System.Windows.Rect(pill.Right - 10 - AddImageRoom + 4, pillTop + 2, AddImageRoom, ImageButton + 3)
+                var add = addImage ? new System.Windows.Rect(pill.Right - PillEnd - AddImageRoom + 4, pillTop + 2, AddImageRoom, ImageButton + 3)
                                    : new System.Windows.Rect(0, 0, 0, 0);
 
-                var bitmap = Picture.Render(width, picture, scale, delegate(System.Windows.Media.DrawingContext context)
+                var bitmap = Picture.Render(width, height, scale, delegate(System.Windows.Media.DrawingContext context)
                 {
                     context.DrawEllipse(Picture.Fill(SketchController.White), null, anchor, 4.5, 4.5);
                     context.DrawEllipse(Picture.Fill(Picture.Accent), null, anchor, 3, 3);
@@ -1393,9 +1393,9 @@ namespace RhinoSketchingTool
             {
                 // The card bitmap carries an 8-unit margin, so it is drawn that far up and left of
                 // the card rectangle.
-                Int32 bevel = (Int32)Math.Round(8 * scale);
+                Int32 margin = (Int32)Math.Round(8 * scale);
                 e.Display.DrawBitmap(ImageCard(plate.Card.Width, plate.Card.Height, scale).Bitmap,
-                    plate.Card.X - bevel, plate.Card.Y - bevel);
+                    plate.Card.X - margin, plate.Card.Y - margin);
 
                 CommentPicture picture = PictureOf(doc, comment);
                 // A picture that could not be read shows as an empty card.
@@ -1408,11 +1408,11 @@ namespace RhinoSketchingTool
                 // This matches the hit test in CommentImageClick.
                 if (large && Tool == SketchTool.Comment) e.Display.DrawBitmap(ImageButtonPicture("remove", scale).Bitmap, plate.Remove.X, plate.Remove.Y);
             }
-            catch (Exception badImage)
+            catch (Exception caught)
             {
                 // One picture that will not paint must not stop everything else.
                 unpaintable.Add(comment.Image);
-                RhinoApp.WriteLine("Crayon comments: a comment's picture could not be shown (" + badImage.Message + ").");
+                RhinoApp.WriteLine("Crayon comments: a comment's picture could not be shown (" + caught.Message + ").");
             }
         }
 
@@ -1423,13 +1423,13 @@ namespace RhinoSketchingTool
         private static void PlaceImage(ref LabelPlace place, Double width, Double height, Double anchorX, int viewportWidth, Double scale)
         {
             // The picture's size in pixels, at least 1 each way.
-            Int32 cardWidth = Math.Max(1, (Int32)Math.Round(width * scale));
-            Int32 cardHeight = Math.Max(1, (Int32)Math.Round(height * scale));
+            Int32 imageWidth = Math.Max(1, (Int32)Math.Round(width * scale));
+            Int32 imageHeight = Math.Max(1, (Int32)Math.Round(height * scale));
 
             Int32 indent = (Int32)Math.Round(ImagePad * scale);
-            Int32 cardW = cardWidth + 2 * indent, cardH = cardHeight + 2 * indent;
+            Int32 cardW = imageWidth + 2 * indent, cardH = imageHeight + 2 * indent;
             // The card's bottom sits 6 units above the pill.
-            Int32 cardTop = (Int32)Math.Round(place.Pill.Top - 6 * scale) - cardH;
+            Int32 cardTop = (Int32)Math.Round(place.Pill.Top - ImageGap * scale) - cardH;
             Int32 cardLeft = (Int32)Math.Round(anchorX - cardW / 2.0);
             // Kept inside the view horizontally, and a card wider than the view goes to its left
             // edge. Vertically it is not clamped.
@@ -1437,7 +1437,7 @@ namespace RhinoSketchingTool
 
             place.HasImage = true;
             place.Card = new System.Drawing.Rectangle(cardLeft, cardTop, cardW, cardH);
-            place.Image = new System.Drawing.Rectangle(cardLeft + indent, cardTop + indent, cardWidth, cardHeight);
+            place.Image = new System.Drawing.Rectangle(cardLeft + indent, cardTop + indent, imageWidth, imageHeight);
             Int32 buttonSize = (Int32)Math.Round(ImageButton * scale);
             Int32 inset = (Int32)Math.Round(3 * scale);
             // Expand in the top-right corner and remove in the top-left, each 3 units in from the
