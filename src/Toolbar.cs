@@ -635,7 +635,7 @@ namespace RhinoSketchingTool
                 foreach (var part in group.Parts) natural += OptionWidth(part, views);
             }
 
-            var wrap = Upright ? Math.Min(natural, limit) : Math.Min(natural, limit);
+            var wrap = Math.Min(natural, limit);
 
             var items = new List<Item>();
             var wells = new List<Rect>();
@@ -698,14 +698,14 @@ namespace RhinoSketchingTool
                 x += width;
             }
 
-            var hasBar = items.Count > 0;
+            var hasOptions = items.Count > 0;
             // One line of options is 5 + 34 + 5 = 44 units tall, and each further line adds 39.
-            var options = hasBar ? new Size(wrap, y + SegButtonHeight + 2 * SegPad + Inset / 2) : new Size(0, 0);
+            var options = hasOptions ? new Size(wrap, y + SegButtonHeight + 2 * SegPad + Inset / 2) : new Size(0, 0);
 
             // The block holds the bar and the options. For a horizontal bar they are stacked with
             // Margin between; for an upright bar they sit side by side. A collapsed bar has no
             // options.
-            var bounding = collapsed || !hasBar ? bar
+            var bounding = collapsed || !hasOptions ? bar
                 : Upright ? new Size(bar.Width + Margin + options.Width, Math.Max(bar.Height, options.Height))
                           : new Size(Math.Max(bar.Width, wrap), bar.Height + Margin + options.Height);
 
@@ -755,10 +755,10 @@ namespace RhinoSketchingTool
             // the options and the options sit above it.
             var frame = new Frame
             {
-                Scale = scale, Items = items, Wells = wells, OptionsSize = options, HasOptions = hasBar,
+                Scale = scale, Items = items, Wells = wells, OptionsSize = options, HasOptions = hasOptions,
                 Views = views, Rows = shown, RowStart = viewPage * rows, More = more,
                 ToolOrigin = new System.Drawing.Point(toolOrigin.X + (int)((bounding.Width - bar.Width) / 2 * scale),
-                                       toolOrigin.Y + (int)((dock == ToolbarDock.Bottom && hasBar ? options.Height + Margin : 0) * scale)),
+                                       toolOrigin.Y + (int)((dock == ToolbarDock.Bottom && hasOptions ? options.Height + Margin : 0) * scale)),
                 OptionOrigin = new System.Drawing.Point(toolOrigin.X + (int)((bounding.Width - options.Width) / 2 * scale), toolOrigin.Y + (int)((dock == ToolbarDock.Bottom ? 0 : bar.Height + Margin) * scale)),
             };
 
@@ -783,7 +783,7 @@ namespace RhinoSketchingTool
                 // and a bar at 700 puts its options at 612.
                 var aboveBar = top + fullHeight + below > viewport.Height && top > (viewport.Height - fullHeight) / 2;
 
-                if (hasBar)
+                if (hasOptions)
                     top = aboveBar
                         ? Math.Max(top, (int)Math.Ceiling(below))
                         : Math.Min(top, (int)Math.Floor(viewport.Height - fullHeight - below));
@@ -863,8 +863,8 @@ namespace RhinoSketchingTool
 
             if (optionsPopup == OptionsPopup.Views)
             {
-                var panel0 = new Rect(f.PopupSize);
-                if (panel0.Contains(local))
+                var panel = new Rect(f.PopupSize);
+                if (panel.Contains(local))
                 {
                     if (local.Y >= 6 && local.Y < 36) return Part.RowSave;
 
@@ -872,8 +872,8 @@ namespace RhinoSketchingTool
                     // belong to its ×.
                     var row = local.Y >= ListTop ? (int)((local.Y - ListTop) / ListRow) : -1;
                     if (row >= 0 && row < f.Rows)
-                        return local.X < f.PopupSize.Width - 34 ? (Part)((int)Part.Row0 + row)
-                                                                : (Part)((int)Part.RowX0 + row);
+                        return local.X < f.PopupSize.Width - 34 ? Part.Row0 + row
+                                                                : Part.RowX0 + row;
 
                     if (f.More && row == Math.Max(1, f.Rows)) return Part.RowMore;
 
@@ -888,14 +888,14 @@ namespace RhinoSketchingTool
                 {
                     var sv = SvBox(f);
                     if (sv.Contains(local)) return Part.Saturation;
-                    var hue = HueBox(f);
-                    if (hue.Contains(local)) return Part.Hue;
+                    var hueBox = HueBox(f);
+                    if (hueBox.Contains(local)) return Part.Hue;
                     // Below the hue bar, the bottom 38 units are the hex row. The top 48 hold the
                     // swatches, each taking presses within 18 of its centre.
                     if (local.Y >= f.PopupSize.Height - 38) return Part.Hex;
                     if (local.Y < 48)
                         for (var i = 0; i < Swatches.Length; i++)
-                            if (Math.Abs(local.X - (27 + i * (f.PopupSize.Width - 54) / 4)) <= 18)
+                            if (Math.Abs(local.X - (27 + i * (f.PopupSize.Width - 54) / (Swatches.Length - 1))) <= 18)
                                 return Part.Swatch0 + i;
                     return Part.Popup;
                 }
@@ -925,16 +925,16 @@ namespace RhinoSketchingTool
                 // The frame is rebuilt to map the row on this page back to an index in the view
                 // list.
                 var f = OptionsFrame(view);
-                var row = f.RowStart + ((int)part - (int)Part.Row0);
+                var row = f.RowStart + (part - Part.Row0);
 
-                var pen = PenList;
+                var drawOver = PenList;
 
                 CloseOptionsPopup();
 
                 // The list may have changed since it was drawn; a row past its end does nothing.
                 if (row < f.Views.Count)
                 {
-                    if (pen) controller.DrawOverView(f.Views[row]);
+                    if (drawOver) controller.DrawOverView(f.Views[row]);
                     else controller.RestoreView(f.Views[row]);
                 }
 
@@ -943,7 +943,7 @@ namespace RhinoSketchingTool
 
             if (part >= Part.RowX0 && part <= Part.RowX7)
             {
-                var row = (int)part - (int)Part.RowX0;
+                var row = part - Part.RowX0;
 
                 // A press on the × does nothing at once, so a brush across the
                 // bar or a slip of the hand cannot throw a view away.
@@ -1037,7 +1037,7 @@ namespace RhinoSketchingTool
                 case Part.Swatch2:
                 case Part.Swatch3:
                 case Part.Swatch4:
-                    controller.StrokeColor = Swatches[(int)part - (int)Part.Swatch0];
+                    controller.StrokeColor = Swatches[part - Part.Swatch0];
                     ReadColor();
                     break;
 
@@ -1065,7 +1065,7 @@ namespace RhinoSketchingTool
         {
             // Whether to draw over the new view is decided before the dialog opens.
 
-            var pen = PenList && controller.Method == DrawMethod.View;
+            var drawOver = PenList && controller.Method == DrawMethod.View;
 
             CloseOptionsPopup();
 
@@ -1077,7 +1077,7 @@ namespace RhinoSketchingTool
                 if (name == null) return;
 
                 var saved = controller.CaptureView(name);
-                if (pen && saved != null) controller.DrawOverView(saved);
+                if (drawOver && saved != null) controller.DrawOverView(saved);
 
                 Redraw();
             });
@@ -1194,10 +1194,10 @@ namespace RhinoSketchingTool
 
             if (part == Part.Hue)
             {
-                var hue = HueBox(f);
+                var hueBox = HueBox(f);
                 // The clamp pins drags past either end at 0 or 360, so a drag that leaves the bar
                 // still sets a colour.
-                this.hue = 360 * Clamp((local.X - hue.X) / hue.Width);
+                this.hue = 360 * Clamp((local.X - hueBox.X) / hueBox.Width);
             }
             else
             {
@@ -1209,8 +1209,8 @@ namespace RhinoSketchingTool
             }
 
             var rgb = Hsv(this.hue, saturation, value);
-            pickerArgb = System.Drawing.Color.FromArgb((int)rgb.R, (int)rgb.G, (int)rgb.B).ToArgb();
-            controller.StrokeColor = System.Drawing.Color.FromArgb((int)rgb.R, (int)rgb.G, (int)rgb.B);
+            pickerArgb = System.Drawing.Color.FromArgb(rgb.R, rgb.G, rgb.B).ToArgb();
+            controller.StrokeColor = System.Drawing.Color.FromArgb(rgb.R, rgb.G, rgb.B);
             Redraw();
         }
 
@@ -1283,10 +1283,10 @@ namespace RhinoSketchingTool
                 }
 
                 var origin = frame.ToolOrigin;
-                var canvas = (int)Math.Round(Margin * scale);
+                var margin = (int)Math.Round(Margin * scale);
                 // The bitmap carries Margin on every side for the card's edge, so it is drawn that
                 // far up and left of the bar's origin.
-                e.Display.DrawBitmap(picture, origin.X - canvas, origin.Y - canvas);
+                e.Display.DrawBitmap(picture, origin.X - margin, origin.Y - margin);
 
                 DrawOptions(e, frame);
                 DrawTip(e, view, frame, items);
@@ -1333,8 +1333,8 @@ namespace RhinoSketchingTool
                 this.optionsSignature = optionsSignature;
             }
 
-            var canvas = (int)(Margin * f.Scale);
-            e.Display.DrawBitmap(optionsPicture, f.OptionOrigin.X - canvas, f.OptionOrigin.Y - canvas);
+            var margin = (int)(Margin * f.Scale);
+            e.Display.DrawBitmap(optionsPicture, f.OptionOrigin.X - margin, f.OptionOrigin.Y - margin);
 
             if (optionsPopup == OptionsPopup.None) return;
             // The picker is drawn only for the Draw tool, even when left open.
@@ -1355,7 +1355,7 @@ namespace RhinoSketchingTool
                 this.popupSignature = popupSignature;
             }
 
-            e.Display.DrawBitmap(popupPicture, f.PopupOrigin.X - canvas, f.PopupOrigin.Y - canvas);
+            e.Display.DrawBitmap(popupPicture, f.PopupOrigin.X - margin, f.PopupOrigin.Y - margin);
         }
 
         System.Drawing.Bitmap RenderOptions(Frame f)
@@ -1683,7 +1683,7 @@ namespace RhinoSketchingTool
             if (part == Part.Hint)
             {
                 var text = Picture.Text(HintText, 12, System.Windows.FontWeights.Medium, Muted, box.Width - Margin);
-                c.DrawText(text, new Point(box.X + 8, midY - text.Height / 2));
+                c.DrawText(text, new Point(box.X + Margin, midY - text.Height / 2));
                 return;
             }
 
@@ -1795,17 +1795,17 @@ namespace RhinoSketchingTool
         void PaintViews(DrawingContext c, Frame f)
         {
             var width = f.PopupSize.Width;
-            var pen = PenList;
+            var drawOver = PenList;
 
-            var bar = new Rect(Inset / 2, 6, width - Inset, SegButtonHeight + 2);
+            var saveRow = new Rect(Inset / 2, 6, width - Inset, SegButtonHeight + 2);
 
             if (hover == Part.RowSave || pressed == Part.RowSave)
-                c.DrawRoundedRectangle(Fill(Shade, pressed == Part.RowSave ? PressShade : HoverShade), null, bar, DotSize * 2, DotSize * 2);
+                c.DrawRoundedRectangle(Fill(Shade, pressed == Part.RowSave ? PressShade : HoverShade), null, saveRow, DotSize * 2, DotSize * 2);
 
-            PaintIcon(c, Icons.Plus, new Point(bar.X + 9 + 7.5, bar.Y + 15), 15, Ink);
+            PaintIcon(c, Icons.Plus, new Point(saveRow.X + 9 + 7.5, saveRow.Y + 15), 15, Ink);
 
             var save = Picture.Text("Save this view", 12, System.Windows.FontWeights.Medium, Ink, width - Thickness);
-            c.DrawText(save, new Point(bar.X + 9 + 15 + 6, bar.Y + 15 - save.Height / 2));
+            c.DrawText(save, new Point(saveRow.X + 9 + 15 + 6, saveRow.Y + 15 - save.Height / 2));
 
             c.DrawLine(new System.Windows.Media.Pen(Fill(Shade, LineShade), 1), new Point(Inset, 39.5), new Point(width - Inset, 39.5));
 
@@ -1817,7 +1817,7 @@ namespace RhinoSketchingTool
                 c.DrawText(empty, new Point(14, 58 - empty.Height / 2));
             }
 
-            var chosen = pen ? controller.OverViewName : controller.CurrentViewName;
+            var chosen = drawOver ? controller.OverViewName : controller.CurrentViewName;
 
             for (var row = 0; row < f.Rows; row++)
             {
@@ -1826,13 +1826,13 @@ namespace RhinoSketchingTool
                 var y = ListTop + row * ListRow + 1;
                 var box = new Rect(Inset / 2, y, width - Inset, SegButtonHeight);
 
-                // light means the row's name is hovered or pressed; dark means its × is. Either
-                // shades the whole row.
-                var light = (int)hover == (int)Part.Row0 + row || (int)pressed == (int)Part.Row0 + row;
-                var dark = (int)hover == (int)Part.RowX0 + row || (int)pressed == (int)Part.RowX0 + row;
+                // nameHot means the row's name is hovered or pressed; closeHot means its × is.
+                // Either shades the whole row.
+                var nameHot = hover == Part.Row0 + row || pressed == Part.Row0 + row;
+                var closeHot = hover == Part.RowX0 + row || pressed == Part.RowX0 + row;
 
                 if (name == chosen) c.DrawRoundedRectangle(Fill(SoftSel), null, box, DotSize * 2, DotSize * 2);
-                if (light || dark) c.DrawRoundedRectangle(Fill(Shade, (int)pressed == (int)Part.Row0 + row ? PressShade : HoverShade), null, box, DotSize * 2, DotSize * 2);
+                if (nameHot || closeHot) c.DrawRoundedRectangle(Fill(Shade, pressed == Part.Row0 + row ? PressShade : HoverShade), null, box, DotSize * 2, DotSize * 2);
 
                 var text = Picture.Text(name, 12, System.Windows.FontWeights.Medium, Ink, width - Inset - 9 - 34);
                 c.DrawText(text, new Point(box.X + 9, box.Y + box.Height / 2 - text.Height / 2));
@@ -1841,9 +1841,9 @@ namespace RhinoSketchingTool
                 var armed = armedRow == row;
 
                 if (armed) c.DrawRoundedRectangle(Fill(Picture.Danger, 0.14), null, btn, 7, 7);
-                else if (dark) c.DrawRoundedRectangle(Fill(Shade, HoverShade), null, btn, 7, 7);
+                else if (closeHot) c.DrawRoundedRectangle(Fill(Shade, HoverShade), null, btn, 7, 7);
 
-                PaintIcon(c, Icons.Close, new Point(btn.X + 12, btn.Y + 12), 13, armed ? Picture.Danger : dark ? Ink : Muted);
+                PaintIcon(c, Icons.Close, new Point(btn.X + 12, btn.Y + 12), 13, armed ? Picture.Danger : closeHot ? Ink : Muted);
             }
 
             if (f.More)
