@@ -175,11 +175,11 @@ namespace RhinoSketchingTool
                 sheet.Strokes.Add(placed);
                 // The curve is to be shown only while strokes are selectable and
                 // it is visible outside any named view; otherwise it is hidden.
-                var apart = selectable && visible && string.IsNullOrEmpty(view);
-                // IsHidden equal to apart means the curve is in the wrong state: hidden where it
+                var shown = selectable && visible && string.IsNullOrEmpty(view);
+                // IsHidden equal to shown means the curve is in the wrong state: hidden where it
                 // should be shown, or shown where it should be hidden. Refused curves are not
                 // tried again.
-                if (obj.IsHidden == apart && !sheet.Refused.Contains(obj.Id))
+                if (obj.IsHidden == shown && !sheet.Refused.Contains(obj.Id))
                     sheet.Misplaced.Add(obj.Id);
             }
             return sheet;
@@ -194,8 +194,8 @@ namespace RhinoSketchingTool
             if (curve == null)
                 return null;
             // Points are sampled at the model's absolute tolerance, or 0.01 without a document.
-            double step = obj.Document != null ? obj.Document.ModelAbsoluteTolerance : 0.01;
-            var points = SketchController.StrokePoints(curve, step);
+            double tolerance = obj.Document != null ? obj.Document.ModelAbsoluteTolerance : 0.01;
+            var points = SketchController.StrokePoints(curve, tolerance);
             if (points == null)
                 return null;
             return StrokeDabs.Build(points, StrokePaint.Read(obj.Attributes, points.Length), color);
@@ -414,18 +414,18 @@ namespace RhinoSketchingTool
         }
 
         /// <summary>
-        /// Draws a stroke without writing depth. Where the stroke reports it
-        /// drew, a redraw is asked for, at most every few frames.
+        /// Draws a stroke without writing depth. Where the stroke reports its lift
+        /// cramped by the near plane, a redraw is asked for, at most every few frames.
         /// </summary>
         private void Paint(DisplayPipeline display, RhinoViewport viewport, StrokeDabs stroke)
         {
             // Strokes write no depth, so they do not hide one another or what is drawn after them.
             // The pop sits in finally to keep the push paired.
             display.PushDepthWriting(false);
-            bool drew;
+            bool cramped;
             try
             {
-                drew = stroke.Paint(display, viewport);
+                cramped = stroke.Paint(display, viewport);
             }
             finally
             {
@@ -433,7 +433,7 @@ namespace RhinoSketchingTool
             }
             // At most one redraw every 9 frames. It is posted for the active document, not
             // necessarily the one being drawn.
-            if (drew && frameNumber - redrawFrame > 8)
+            if (cramped && frameNumber - redrawFrame > 8)
             {
                 redrawFrame = frameNumber;
                 Application.Instance.AsyncInvoke(() => RhinoDoc.ActiveDoc?.Views.Redraw());

@@ -198,7 +198,7 @@ namespace RhinoSketchingTool
         // Rhino still sees it.
         private static void LetPanelHavePenClick(IntPtr window)
         {
-            long extra = ((IntPtr)GetMessageExtraInfo()).ToInt64();
+            long extra = GetMessageExtraInfo().ToInt64();
             if ((extra & FromPenMask) != FromPen) return;
             // With PanelWindow unset, nothing is changed.
             if (PanelWindow != null && window == PanelWindow()) SetMessageExtraInfo(IntPtr.Zero);
@@ -420,9 +420,9 @@ namespace RhinoSketchingTool
                       : key >= 0x60 && key <= 0x63 ? key - 0x60
                       : -1;
             // With any modifier held, the digit is left to Rhino.
-            bool ctrl = Down(VK_SHIFT) || Down(VK_CONTROL) || Down(VK_MENU)
+            bool modifierHeld = Down(VK_SHIFT) || Down(VK_CONTROL) || Down(VK_MENU)
                      || Down(VK_LWIN) || Down(VK_RWIN);
-            if (digit >= 0 && !ctrl && !typing)
+            if (digit >= 0 && !modifierHeld && !typing)
             {
                 // A held digit is still swallowed, but only the first press
                 // is reported.
@@ -540,8 +540,8 @@ namespace RhinoSketchingTool
         private static System.Drawing.Icon PanelIcon()
         {
             // Never smaller than 16 pixels, whatever size Rhino reports.
-            int icon = Math.Max(16, Panels.IconSizeInPixels.Width);
-            using (System.Drawing.Bitmap bitmap = DrawingUtilities.BitmapFromSvg(BrandSvg, icon, icon))
+            int size = Math.Max(16, Panels.IconSizeInPixels.Width);
+            using (System.Drawing.Bitmap bitmap = DrawingUtilities.BitmapFromSvg(BrandSvg, size, size))
             // The clone owns a handle of its own, so the one from GetHicon
             // is destroyed here.
             {

@@ -124,33 +124,33 @@ namespace RhinoSketchingTool
 
                 // The size level for this width, dithered between neighbouring levels. Capped before
                 // the cast, so a zero width (an infinite level) takes the narrowest.
-                var index = (int)Math.Min(MaxLevels - 1, Math.Floor(Math.Log(width / widest) / Math.Log(LevelStep) +
+                var level = (int)Math.Min(MaxLevels - 1, Math.Floor(Math.Log(width / widest) / Math.Log(LevelStep) +
                                             Toss(-1 - dab)));
-                if (index < 0) index = 0;
+                if (level < 0) level = 0;
                 // Kept below 1 so Log(1 - wanted) in Dab stays finite.
                 var wanted = Math.Min(0.995, paint.Opacity * flow);
 
                 // The hardness, capped so the soft edge stays at least EdgePixels wide.
                 hardness = StrokeDabs.DabBitmap.Nearest(Math.Max(0, Math.Min(hardness,
-                    1.0 - EdgePixels / (widthOf[index] * paint.PixelsPerUnit))));
+                    1.0 - EdgePixels / (widthOf[level] * paint.PixelsPerUnit))));
                 // 0 to 20, the same twentieths DabBitmap draws.
                 var shade = (int)Math.Round(hardness * 20);
-                var step = Math.Max(widthOf[index] / Cover(hardness), minStep) * stretch;
+                var step = Math.Max(widthOf[level] / Cover(hardness), minStep) * stretch;
                 double alpha;
                 int rim;
                 // Dab may move the step closer or wider; that changed step is what advances the
                 // next stamp.
-                if (Dab(wanted, widthOf[index], hardness, ref step, out alpha, out rim))
+                if (Dab(wanted, widthOf[level], hardness, ref step, out alpha, out rim))
                 {
-                    var list = (index * 21 + shade) * Rims.Length + rim;
-                    if (lists[list] == null) lists[list] = new List<Point3d>();
-                    lists[list].Add(where);
+                    var slot = (level * 21 + shade) * Rims.Length + rim;
+                    if (lists[slot] == null) lists[slot] = new List<Point3d>();
+                    lists[slot].Add(where);
 
                     // Dithers the 8-bit alpha: 40.3 of 255 becomes 41 when the toss is 0.7 or
                     // more.
-                    var shell = Math.Min(255, (int)Math.Floor(alpha * 255.0 + Toss(dab)));
-                    if (colors[list] == null) colors[list] = new List<Color>();
-                    colors[list].Add(Color.FromArgb(shell, color));
+                    var alphaByte = Math.Min(255, (int)Math.Floor(alpha * 255.0 + Toss(dab)));
+                    if (colors[slot] == null) colors[slot] = new List<Color>();
+                    colors[slot].Add(Color.FromArgb(alphaByte, color));
                 }
                 dab += 1;
                 next += step;
@@ -171,12 +171,12 @@ namespace RhinoSketchingTool
                 var level = index / (Rims.Length * 21);
                 var rim = index % Rims.Length;
                 // Back to twentieths, which DabBitmap.For rounds to the same step.
-                var shade = (index / Rims.Length) % 21 / 20.0;
+                var hardness = (index / Rims.Length) % 21 / 20.0;
 
                 var places = new DisplayBitmapDrawList();
                 places.SetPoints(lists[index], colors[index]);
                 kinds.Add(new Kind {
-                    Dab = DabBitmap.For(shade, rim),
+                    Dab = DabBitmap.For(hardness, rim),
                     Places = places,
                     Width = (float)widthOf[level]
                 });
@@ -273,13 +273,13 @@ namespace RhinoSketchingTool
         /// <summary>Where <see cref="Paint"/> draws: the stroke's box grown by half the widest width, lifted.</summary>
         public BoundingBox PaintedBox(RhinoViewport viewport)
         {
-            var tight = box;
-            tight.Inflate(widest / 2);
+            var painted = box;
+            painted.Inflate(widest / 2);
             double scale;
             bool cramped;
             // No near-plane check here, so the box holds the full lift.
-            tight.Transform(Lift(viewport, false, out scale, out cramped));
-            return tight;
+            painted.Transform(Lift(viewport, false, out scale, out cramped));
+            return painted;
         }
 
         /// <summary>
@@ -294,16 +294,16 @@ namespace RhinoSketchingTool
             scale = 1;
             cramped = false;
 
-            var back = viewport.CameraDirection;
+            var forward = viewport.CameraDirection;
             // A zero camera direction gives no lift.
-            if (!back.Unitize()) return Transform.Identity;
+            if (!forward.Unitize()) return Transform.Identity;
             var parallel = viewport.IsParallelProjection;
             var lens = viewport.CameraLocation;
 
             var nearest = double.MaxValue;
             foreach (var point in points)
             {
-                var depth = (point - lens) * back;
+                var depth = (point - lens) * forward;
                 // In parallel views every point counts, even at negative depth.
                 if (!parallel && !(depth > 0)) continue;       // behind the eye
                 if (depth < nearest) nearest = depth;
@@ -331,7 +331,7 @@ namespace RhinoSketchingTool
                 }
             }
 
-            if (parallel) return Transform.Translation(-back * lift);
+            if (parallel) return Transform.Translation(-forward * lift);
             // Moves the nearest point lift closer along its line of sight: 100 and 3.2 give 0.968.
             // The lift is at most half of nearest, so the scale stays at least 0.5.
             scale = 1 - lift / nearest;
@@ -397,8 +397,8 @@ namespace RhinoSketchingTool
                 for (int x = 0; x < Pixels; x++)
                 {
                     var dx = x + 0.5 - centre;
-                    var dz = y + 0.5 - centre;
-                    var distance = Math.Sqrt(dx * dx + dz * dz) / centre;
+                    var dy = y + 0.5 - centre;
+                    var distance = Math.Sqrt(dx * dx + dy * dy) / centre;
                     double value;
                     // The cosine branch runs only for hardness < distance < 1, so 1 - hardness is
                     // never zero there.

@@ -74,12 +74,12 @@ namespace RhinoSketchingTool
             // Both strings are needed, and the stroke must have at least one point.
             if (brush == null || points == null || pointCount < 1) return null;
 
-            var b = brush.Split(';');
+            var fields = brush.Split(';');
             // Fields after the fourth are ignored; the points string must be whole groups of four
             // digits.
-            if (b.Length < 4 || points.Length < 4 || points.Length % 4 != 0) return null;
-            if (!Number(b[0], out var opacity) || !Number(b[1], out var hardness) ||
-                !Number(b[2], out var widest) || !Number(b[3], out var pixelsPerUnit) ||
+            if (fields.Length < 4 || points.Length < 4 || points.Length % 4 != 0) return null;
+            if (!Number(fields[0], out var opacity) || !Number(fields[1], out var hardness) ||
+                !Number(fields[2], out var widest) || !Number(fields[3], out var pixelsPerUnit) ||
                 widest < 0 || pixelsPerUnit <= 0) return null;
 
             var count = points.Length / 4;
