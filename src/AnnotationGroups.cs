@@ -35,19 +35,19 @@ internal static partial class AnnotationGroups
 
     internal static AnnotationGroupState Read(RhinoDoc doc)
     {
-        AnnotationGroupState s = new();
+        AnnotationGroupState state = new();
         if (doc == null)
-            return s;
+            return state;
         Dictionary<string, object> json = Json.Map(Json.Parse(doc.Strings.GetValue(Section, Entry) ?? ""));
         // An option that is missing or not a boolean defaults to true.
-        s.ActiveOnly = Json.At(json, "activeOnly") as bool? ?? true;
-        s.NewGroup = Json.At(json, "newGroup") as bool? ?? true;
-        s.HideUsed = Json.At(json, "hideUsed") as bool? ?? true;
-        Resolve(doc, s, false, json);
-        Resolve(doc, s, true, json);
-        s.ActiveSketch = Active(Json.At(json, "activeSketch"), s.Sketches);
-        s.ActiveComment = Active(Json.At(json, "activeComment"), s.Comments);
-        return s;
+        state.ActiveOnly = Json.At(json, "activeOnly") as bool? ?? true;
+        state.NewGroup = Json.At(json, "newGroup") as bool? ?? true;
+        state.HideUsed = Json.At(json, "hideUsed") as bool? ?? true;
+        Resolve(doc, state, false, json);
+        Resolve(doc, state, true, json);
+        state.ActiveSketch = Active(Json.At(json, "activeSketch"), state.Sketches);
+        state.ActiveComment = Active(Json.At(json, "activeComment"), state.Comments);
+        return state;
     }
 
     static void Resolve(RhinoDoc doc, AnnotationGroupState state, bool comment, Dictionary<string, object> json)

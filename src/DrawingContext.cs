@@ -31,16 +31,16 @@ namespace RhinoSketchingTool.UI
         {
             // A null document gives {0, 0}, which keeps the two-slot shape callers index into.
             if (doc == null) return new int[2];
-            var layers = AnnotationGroups.Read(doc);
+            var state = AnnotationGroups.Read(doc);
             // Sets, because the counts are of distinct groups: three sketches in one group count
             // as 1.
             var sketches = new HashSet<int>();
             var comments = new HashSet<int>();
             foreach (var obj in SketchController.StrokeObjects(doc))
             {
-                if (AnnotationGroups.InContext(layers, obj.Attributes)
+                if (AnnotationGroups.InContext(state, obj.Attributes)
                     && !SketchController.ViewGone(doc, obj.Attributes))
-                    sketches.Add(AnnotationGroups.GroupOf(layers, obj.Attributes));
+                    sketches.Add(AnnotationGroups.GroupOf(state, obj.Attributes));
             }
             // Hidden and locked points are included, so a comment the user has hidden still counts
             // when its group is checked.
@@ -55,8 +55,8 @@ namespace RhinoSketchingTool.UI
                 // Capture uses the same tag test, and the two must stay in step.
                 if (obj.Attributes.GetUserString("SketchingTool.Comment") == null) continue;
                 // Comments are not filtered by ViewGone; only sketches are.
-                if (AnnotationGroups.InContext(layers, obj.Attributes))
-                    comments.Add(AnnotationGroups.GroupOf(layers, obj.Attributes));
+                if (AnnotationGroups.InContext(state, obj.Attributes))
+                    comments.Add(AnnotationGroups.GroupOf(state, obj.Attributes));
             }
             // The order [sketches, comments] is what the Layers tab reads.
             return new[] { sketches.Count, comments.Count };
@@ -66,7 +66,7 @@ namespace RhinoSketchingTool.UI
         {
             // A null document gives an empty snapshot rather than throwing.
             if (doc == null) return new DrawingContextSnapshot();
-            var layers = AnnotationGroups.Read(doc);
+            var state = AnnotationGroups.Read(doc);
             var sketchGroups = new HashSet<int>();
             var commentGroups = new HashSet<int>();
             var sketches = new List<object>();
@@ -79,9 +79,9 @@ namespace RhinoSketchingTool.UI
             foreach (var obj in SketchController.StrokeObjects(doc))
             {
                 n++;
-                bool fromView = SketchController.ViewGone(doc, obj.Attributes);
-                int group = AnnotationGroups.GroupOf(layers, obj.Attributes);
-                if (AnnotationGroups.InContext(layers, obj.Attributes) && !fromView)
+                bool viewGone = SketchController.ViewGone(doc, obj.Attributes);
+                int group = AnnotationGroups.GroupOf(state, obj.Attributes);
+                if (AnnotationGroups.InContext(state, obj.Attributes) && !viewGone)
                 {
                     sketchGroups.Add(group);
                     // Non-curve geometry gives null points: an empty "points" list and "sampled"
@@ -122,8 +122,8 @@ namespace RhinoSketchingTool.UI
             foreach (var obj in doc.Objects.GetObjectList(settings))
             {
                 if (obj.Attributes.GetUserString("SketchingTool.Comment") == null) continue;
-                int group = AnnotationGroups.GroupOf(layers, obj.Attributes);
-                if (!AnnotationGroups.InContext(layers, obj.Attributes)) continue;
+                int group = AnnotationGroups.GroupOf(state, obj.Attributes);
+                if (!AnnotationGroups.InContext(state, obj.Attributes)) continue;
                 commentGroups.Add(group);
                 // Missing text becomes ""; non-point geometry gives a null "point".
                 var comment = new Dictionary<string, object>
@@ -157,11 +157,11 @@ namespace RhinoSketchingTool.UI
             if (anyView) snapshot["note"] = "A sketch with overView was drawn over that saved Rhino Named View, like a note on a print of it: it is flat, on a plane facing that view's camera, and only means something seen from that view. Its points are not positions in the model.";
             // Groups keep the Layers tab's order, and only groups with at least one included item
             // are listed.
-            snapshot["sketchGroups"] = layers.Sketches.Where(g => sketchGroups.Contains(g.Id)).Select(g => (object)new Dictionary<string, object>
+            snapshot["sketchGroups"] = state.Sketches.Where(g => sketchGroups.Contains(g.Id)).Select(g => (object)new Dictionary<string, object>
             {
                 ["id"] = g.Id, ["name"] = g.Name
             }).ToList();
-            snapshot["commentGroups"] = layers.Comments.Where(g => commentGroups.Contains(g.Id)).Select(g => (object)new Dictionary<string, object>
+            snapshot["commentGroups"] = state.Comments.Where(g => commentGroups.Contains(g.Id)).Select(g => (object)new Dictionary<string, object>
             {
                 ["id"] = g.Id, ["name"] = g.Name
             }).ToList();

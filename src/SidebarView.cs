@@ -39,7 +39,7 @@ namespace RhinoSketchingTool
         /// The last JSON sent. Tell skips identical state.
         /// </summary>
         private string told;
-        private uint document;
+        private uint documentSerial;
         private bool? lastDark;
 
         public SidebarView(SketchController controller, bool header,
@@ -87,7 +87,7 @@ namespace RhinoSketchingTool
             if (lastDark != isDark) { lastDark = isDark; dirty = true; }
             // With no active document the serial is 0. Switching documents forces a resend.
             uint serial = RhinoDoc.ActiveDoc?.RuntimeSerialNumber ?? 0;
-            if (document != serial) { document = serial; dirty = true; }
+            if (documentSerial != serial) { documentSerial = serial; dirty = true; }
             // Take is async and is not awaited. Its actions may land after this tick's Tell, and
             // it marks state dirty for the next tick.
             Take();
@@ -268,9 +268,9 @@ namespace RhinoSketchingTool
                     // current height, leave the height unchanged.
                     double ratio = Number(Json.At(action, "dpr"), out double dpr) && dpr > 0
                         ? dpr : 1.0;
-                    double view = ParentWindow?.LogicalPixelSize
+                    double pixelSize = ParentWindow?.LogicalPixelSize
                         ?? Screen.PrimaryScreen.LogicalPixelSize;
-                    int dips = (int)Math.Ceiling(pixels * ratio / (view > 0 ? view : 1));
+                    int dips = (int)Math.Ceiling(pixels * ratio / (pixelSize > 0 ? pixelSize : 1));
                     if (dips >= 60 && dips <= 200 && Math.Abs(dips - Height) > 1) Height = dips;
                 }
             }
