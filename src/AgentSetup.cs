@@ -33,7 +33,7 @@ namespace RhinoSketchingTool
                 : extension == ".gif" ? "image/gif"
                 : extension == ".webp" ? "image/webp"
                 : null;
-            if (IsImage && Size > 5 * 1024 * 1024)
+            if (IsImage && Size > ChatImages.MaxBytes)
             {
                 throw new IOException("Images must be 5 MB or smaller.");
             }
@@ -63,7 +63,7 @@ namespace RhinoSketchingTool
                 throw new IOException(Name + " no longer exists. Remove it or attach it again.");
             }
 
-            if (IsImage && info.Length > 5 * 1024 * 1024)
+            if (IsImage && info.Length > ChatImages.MaxBytes)
             {
                 throw new IOException(Name + " is now larger than 5 MB.");
             }
@@ -186,7 +186,7 @@ namespace RhinoSketchingTool
         }
 
         /// <summary>The one conversation the drawer shows.</summary>
-        public static IChatSession Session => Provider == "codex" ? (IChatSession)codex : claude;
+        public static IChatSession Session => Provider == "codex" ? codex : claude;
 
         /// <summary>Which provider the window is bound to.</summary>
         public static string Provider { get; private set; } = "claude";
@@ -677,7 +677,7 @@ namespace RhinoSketchingTool
     internal static class ChatImages
     {
         private const int ThumbSide = 96;
-        private const long MaxBytes = 5 * 1024 * 1024;
+        internal const long MaxBytes = 5 * 1024 * 1024;
         private const int KeptDays = 14;
 
         /// <summary>

@@ -102,7 +102,7 @@ namespace RhinoSketchingTool
       // was already in flight when the key fired.
       try
       {
-        var element = ((Control)web).ControlObject as UIElement;
+        var element = web.ControlObject as UIElement;
         if (element == null) return;
         KeyEventHandler keys = OnWebKey;
         // The third argument asks for the handler even when the page already marked the event
@@ -189,10 +189,10 @@ namespace RhinoSketchingTool
         contextTick = 0;
         try
         {
-          int[] now = DrawingContext.GroupCounts(Rhino.RhinoDoc.ActiveDoc);
+          int[] counts = DrawingContext.GroupCounts(Rhino.RhinoDoc.ActiveDoc);
           // Slot 0 is sent as the sketch group count and slot 1 as the comment group count. A
           // failing count leaves the last values shown.
-          if (now[0] != context[0] || now[1] != context[1]) { context = now; dirty = true; }
+          if (counts[0] != context[0] || counts[1] != context[1]) { context = counts; dirty = true; }
         }
         catch { }
       }

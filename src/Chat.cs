@@ -78,7 +78,7 @@ namespace RhinoSketchingTool
     private int nextId = 1;
 
     // The id of the message being streamed.
-    private string message = "";
+    private string streamingId = "";
     // "<message>|<index>" -> the block being drawn.
     private readonly Dictionary<string, AssistantText> blocks = new Dictionary<string, AssistantText>();
     // Streamed text in start order, one list per message, so the whole
@@ -148,13 +148,13 @@ namespace RhinoSketchingTool
       if (type == "message_start")
       {
         // This id stands in for any later event that lacks api_message_id.
-        message = Json.Text(Json.At(Json.Map(Json.At(e, "message")), "id"));
+        streamingId = Json.Text(Json.At(Json.Map(Json.At(e, "message")), "id"));
         return;
       }
 
       // The key pairs a message with a block index. A missing index becomes -1, so block 2 of
       // message "m" is "m|2".
-      var key = (messageId.Length > 0 ? messageId : message)
+      var key = (messageId.Length > 0 ? messageId : streamingId)
         + "|" + (Json.At(e, "index") is double n ? (int)n : -1);
 
       switch (type)
@@ -170,8 +170,8 @@ namespace RhinoSketchingTool
               blocks[key] = entry;
               // The list is filed under the same id the key uses, so Assistant finds it by the
               // whole message's id.
-              if (!streams.TryGetValue(messageId.Length > 0 ? messageId : message,
-                out var list)) streams[messageId.Length > 0 ? messageId : message]
+              if (!streams.TryGetValue(messageId.Length > 0 ? messageId : streamingId,
+                out var list)) streams[messageId.Length > 0 ? messageId : streamingId]
                   = list = new List<AssistantText>();
               list.Add(entry);
               Thinking = false;

@@ -367,7 +367,7 @@ namespace RhinoSketchingTool
         void ShowList(string state)
         {
             var transcript = session.Transcript;
-            var appended = false;
+            var changed = false;
 
             if (!ReferenceEquals(transcript, listed))
             {
@@ -400,13 +400,13 @@ namespace RhinoSketchingTool
                     row.Update(entry);
                     list.Items.Add(new StackLayoutItem(row.Control, HorizontalAlignment.Stretch));
                     row.Shown = shown;
-                    appended = true;
+                    changed = true;
                 }
                 else if (row.Shown != shown)
                 {
                     row.Update(entry);
                     row.Shown = shown;
-                    appended = true;
+                    changed = true;
                 }
             }
             // Only the last entry counts: the spinner shows unless that entry is assistant text
@@ -430,7 +430,7 @@ namespace RhinoSketchingTool
 
             // Re-adding the spinner alone does not scroll, so a user reading higher up is left
             // where they are.
-            if (appended) { Fit(); ScrollToEnd(); }
+            if (changed) { Fit(); ScrollToEnd(); }
         }
 
         void Clear()
@@ -512,9 +512,9 @@ namespace RhinoSketchingTool
                     {
                         // The 40 reserved beside the text is the row's left Indent of 24 plus the
                         // bubble's 8 of padding on each side.
-                        var header = Wrap(user.Text, null, 40);
-                        var bubble = new Panel { BackgroundColor = Bubble, Padding = new Padding(8, 5), Content = header };
-                        return new Row { Control = new Panel { Padding = new Padding(Indent, 0, 0, 0), Content = bubble }, Update = e => header.Text = ((UserMessage)e).Text };
+                        var label = Wrap(user.Text, null, 40);
+                        var bubble = new Panel { BackgroundColor = Bubble, Padding = new Padding(8, 5), Content = label };
+                        return new Row { Control = new Panel { Padding = new Padding(Indent, 0, 0, 0), Content = bubble }, Update = e => label.Text = ((UserMessage)e).Text };
                     }
                 case AssistantText text:
                     {
