@@ -61,7 +61,7 @@ namespace RhinoSketchingTool
             string bundled = Path.Combine(folder, "node_modules", "@anthropic-ai", "claude-code");
             // Fallbacks in priority order: bin\claude.exe, claude.exe, then cli.js, which needs
             // node.
-            var native = claude ? new List<string> { Path.Combine(bundled, "bin", "claude.exe"), Path.Combine(bundled, "claude.exe"), Path.Combine(bundled, "cli.js") } : new List<string>();
+            var candidates = claude ? new List<string> { Path.Combine(bundled, "bin", "claude.exe"), Path.Combine(bundled, "claude.exe"), Path.Combine(bundled, "cli.js") } : new List<string>();
             string node = Path.Combine(folder, "node.exe");
 
             try
@@ -76,7 +76,7 @@ namespace RhinoSketchingTool
                     if (Path.GetFileName(path).Equals("node.exe", StringComparison.OrdinalIgnoreCase)) continue;
                     // The shim's own target goes ahead of the fallbacks. It is only checked for
                     // existence below, so a stale target falls back to them.
-                    native.Insert(0, Path.Combine(folder, path));
+                    candidates.Insert(0, Path.Combine(folder, path));
                     break;
                 }
             }
@@ -84,7 +84,7 @@ namespace RhinoSketchingTool
 
             // node may stay null, and then every script candidate is skipped.
             if (!File.Exists(node)) node = OnPath("node.exe", Environment.GetEnvironmentVariable("PATH"));
-            foreach (string candidate in native)
+            foreach (string candidate in candidates)
             {
                 if (!File.Exists(candidate)) continue;
                 string extension = Path.GetExtension(candidate).ToLowerInvariant();
@@ -118,12 +118,12 @@ namespace RhinoSketchingTool
             yield return Path.Combine(local, "Microsoft", "WinGet", "Links", "claude.exe");
 
             // Newest version first.
-            var found2 = new List<KeyValuePair<Version, string>>();
-            found2.AddRange(DesktopCopies(local, roaming));
-            found2.AddRange(EditorCopies(home));
+            var copies = new List<KeyValuePair<Version, string>>();
+            copies.AddRange(DesktopCopies(local, roaming));
+            copies.AddRange(EditorCopies(home));
             // Names that are no version get 0.0 and go last. The sort is stable, so ties keep
             // desktop copies before editor copies.
-            foreach (var item in found2.OrderByDescending(item => item.Key))
+            foreach (var item in copies.OrderByDescending(item => item.Key))
                 yield return item.Value;
         }
 
@@ -241,8 +241,8 @@ namespace RhinoSketchingTool
                 ? version : new Version(0, 0);
         }
 
-        // One command-line argument, quoted by the C runtime's own rule when it has
-        // to be, since proc.Arguments takes the string as a Win32 command line verbatim.
+        // One command-line argument, quoted by the C runtime's own rule when it has to be,
+        // since ProcessStartInfo.Arguments takes the string as a Win32 command line verbatim.
         public static string Quote(string argument)
         {
             // A non-empty argument with no whitespace or quote goes through as is. "" becomes

@@ -137,7 +137,7 @@ namespace RhinoSketchingTool
             // The sandbox is set again for every turn from the current Mode, so SetMode takes
             // effect on the next turn without a new thread.
             var turnParameters = new Dictionary<string, object> { { "threadId", thread }, { "input", pendingInput }, { "approvalPolicy", "on-request" },
-                { "sandboxPolicy", Mode == "acceptEdits" ? (object)new Dictionary<string, object> { { "type", "workspaceWrite" }, { "writableRoots", new List<object> { launch.Folder } }, { "networkAccess", false }, { "excludeTmpdirEnvVar", false }, { "excludeSlashTmp", false } } : new Dictionary<string, object> { { "type", "readOnly" }, { "networkAccess", false } } } };
+                { "sandboxPolicy", Mode == "acceptEdits" ? new Dictionary<string, object> { { "type", "workspaceWrite" }, { "writableRoots", new List<object> { launch.Folder } }, { "networkAccess", false }, { "excludeTmpdirEnvVar", false }, { "excludeSlashTmp", false } } : new Dictionary<string, object> { { "type", "readOnly" }, { "networkAccess", false } } } };
             var model = ChosenModel();
             if (model.Length > 0) turnParameters["model"] = model;
             var effort = EffortLevels.ForTurn(Models, model, Model, launch.Effort);
