@@ -152,8 +152,8 @@ namespace RhinoSketchingTool
         }
 
         /// <summary>
-        /// Effort changes are ignored while a turn is running or starting. A null level clears
-        /// the override.
+        /// Effort changes are ignored while a turn is running or starting. The "default" level
+        /// clears the override.
         /// </summary>
         public void SetEffort(string value)
         {
