@@ -231,9 +231,9 @@ namespace RhinoSketchingTool
                     alpha = Faintest;
                     // How many Faintest stamps reach the wanted alpha. Example: wanted 0.1 needs
                     // about 1.86. Below about 0.028 wanted, fewer than half a stamp is needed and
-                    // false is returned.
+                    // false is returned. Wanted 0 gives -0 stamps, spaced as far as any.
                     var stamps = Math.Log(1.0 - wanted) / Math.Log(1.0 - Faintest);
-                    step = Math.Min(width / stamps, MaxSpacing * width);
+                    step = stamps > 0 ? Math.Min(width / stamps, MaxSpacing * width) : MaxSpacing * width;
                     return stamps >= 0.5;
                 }
 

@@ -43,7 +43,7 @@ static class Program
     static readonly bool windows = Path.DirectorySeparatorChar == '\\';
     static string mcp = "", server = "";
     static bool initialized;
-    static int nextRequest, nextItem;
+    static int nextRequest;
     static Turn active;
     static Action later;
 
@@ -344,7 +344,8 @@ static class Program
     static Dictionary<string, object> Item(string type, Dictionary<string, object> fields)
     {
         fields["type"] = type;
-        fields["id"] = "item_" + Interlocked.Increment(ref nextItem);
+        // Unique across processes, as a resumed thread's items are.
+        fields["id"] = "item_" + Guid.NewGuid().ToString("N").Substring(0, 12);
         return fields;
     }
 

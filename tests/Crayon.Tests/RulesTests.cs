@@ -9,7 +9,7 @@ using Xunit;
 namespace Crayon.Tests
 {
     // The rules the plug-in holds in pure code: JSON, the transcript, saved chats, shapes,
-    // efforts, the MCP arguments, the CLI quoting and finding, and the drawing context.
+    // efforts, the MCP arguments, the CLI quoting and finding, the drawing context and the stamps.
     public class RulesTests
     {
         [Fact]
@@ -209,6 +209,17 @@ namespace Crayon.Tests
             doc.Objects.AddPoint(new Point3d(1, 2, 3), attributes);
             Assert.Equal(new[] { 0, 1 }, RhinoSketchingTool.UI.DrawingContext.GroupCounts(doc));
             Assert.Contains("\"text\":\"taller\",\"point\":[1,2,3]", RhinoSketchingTool.UI.DrawingContext.Build(doc));
+        }
+
+        [Fact]
+        public void StrokeDabsFinishAStrokeThatStartsWithNoFlow()
+        {
+            // A pen touching down at zero pressure, with the brush's pressure weight at full, gives
+            // the first point a pixel's width and no flow.
+            var paint = new StrokePaint { Opacity = 0.8, Hardness = 0.6, PixelsPerUnit = 10, Widths = new[] { 0.1, 0.6 }, Flows = new[] { 0.0, 1.0 } };
+            var build = System.Threading.Tasks.Task.Run(() => StrokeDabs.Build(new[] { new Point3d(0, 0, 0), new Point3d(5, 0, 0) }, paint, System.Drawing.Color.Black));
+            Assert.True(build.Wait(10000));
+            Assert.NotNull(build.Result);
         }
 
         private static Dictionary<string, object> Line(string json) => Json.Map(Json.Parse(json));
