@@ -16,7 +16,7 @@ namespace RhinoSketchingTool
     /// </summary>
     internal sealed class Toolbar : DisplayConduit
     {
-        #region Layout
+        #region Toolbar
 
         const double BarGap = 8;
         const double RowHeight = 44;
@@ -175,7 +175,7 @@ namespace RhinoSketchingTool
 
         static bool Works(Part part) => true;
 
-        // Layout in bar pixels
+        // Layout in bar units
 
         List<Item> Layout(out Size bar)
         {
@@ -244,19 +244,19 @@ namespace RhinoSketchingTool
         // Dropped near the middle of an edge, the bar docks there; anywhere
         // else it floats.
 
-        static ToolbarDock DropDock(System.Drawing.Size view, System.Drawing.Point p, double scale)
+        static ToolbarDock DropDock(System.Drawing.Size viewport, System.Drawing.Point p, double scale)
         {
             // The reach is capped at a quarter of the viewport's smaller side, so the four drop
             // zones never overlap. A 200 by 150 view at scale 1.5 gets min(60, 37.5) = 37.5. Top
             // is tried first, then Bottom, Left and Right.
-            var reach = Math.Min(SnapRadius * scale, Math.Min(view.Width, view.Height) / 4.0);
-            var dx = p.X - view.Width / 2.0;
-            var dy = p.Y - view.Height / 2.0;
+            var reach = Math.Min(SnapRadius * scale, Math.Min(viewport.Width, viewport.Height) / 4.0);
+            var dx = p.X - viewport.Width / 2.0;
+            var dy = p.Y - viewport.Height / 2.0;
 
             if (Math.Abs(dx) < reach && p.Y < reach) return ToolbarDock.Top;
-            if (Math.Abs(dx) < reach && p.Y > view.Height - reach) return ToolbarDock.Bottom;
+            if (Math.Abs(dx) < reach && p.Y > viewport.Height - reach) return ToolbarDock.Bottom;
             if (Math.Abs(dy) < reach && p.X < reach) return ToolbarDock.Left;
-            if (Math.Abs(dy) < reach && p.X > view.Width - reach) return ToolbarDock.Right;
+            if (Math.Abs(dy) < reach && p.X > viewport.Width - reach) return ToolbarDock.Right;
             return ToolbarDock.Floating;
         }
 
@@ -329,12 +329,11 @@ namespace RhinoSketchingTool
 
             var items = Layout(out var bar);
             var frame = OptionsFrame(view);
-            var scale = frame.Scale;
 
             var option = HitOptions(frame, point);
             if (option != Part.None) return option;
 
-            var local = Local(point, frame.ToolOrigin, scale);
+            var local = Local(point, frame.ToolOrigin, frame.Scale);
             if (!new Rect(bar).Contains(local)) return Part.None;
 
             foreach (var item in items)
@@ -1197,7 +1196,7 @@ namespace RhinoSketchingTool
                 var hueBox = HueBox(f);
                 // The clamp pins drags past either end at 0 or 360, so a drag that leaves the bar
                 // still sets a colour.
-                this.hue = 360 * Clamp((local.X - hueBox.X) / hueBox.Width);
+                hue = 360 * Clamp((local.X - hueBox.X) / hueBox.Width);
             }
             else
             {
@@ -1208,7 +1207,7 @@ namespace RhinoSketchingTool
                 value = 1 - Clamp((local.Y - sv.Y) / sv.Height);
             }
 
-            var rgb = Hsv(this.hue, saturation, value);
+            var rgb = Hsv(hue, saturation, value);
             pickerArgb = System.Drawing.Color.FromArgb(rgb.R, rgb.G, rgb.B).ToArgb();
             controller.StrokeColor = System.Drawing.Color.FromArgb(rgb.R, rgb.G, rgb.B);
             Redraw();
@@ -1896,7 +1895,7 @@ namespace RhinoSketchingTool
             for (var i = 0; i <= 6; i++) gradient.GradientStops.Add(new System.Windows.Media.GradientStop(Hsv(i * 60, 1, 1), i / 6.0));
             c.DrawRoundedRectangle(gradient, null, rainbow, 8, 8);
 
-            c.DrawEllipse(Fill(Rgb(255, 255, 255)), new System.Windows.Media.Pen(Fill(Rgb(16, 20, 28), 0.2), 1), new Point(rainbow.X + this.hue / 360 * rainbow.Width, rainbow.Y + 8), ChevronSize / 2, ChevronSize / 2);
+            c.DrawEllipse(Fill(Rgb(255, 255, 255)), new System.Windows.Media.Pen(Fill(Rgb(16, 20, 28), 0.2), 1), new Point(rainbow.X + hue / 360 * rainbow.Width, rainbow.Y + 8), ChevronSize / 2, ChevronSize / 2);
 
             var current = controller.StrokeColor;
             var rowY = f.PopupSize.Height - 38;
@@ -1925,7 +1924,7 @@ namespace RhinoSketchingTool
 
         #endregion
 
-        #region Bar outline
+        #region Icons, frame and groups
 
         static class Icons
         {
@@ -2058,7 +2057,7 @@ namespace RhinoSketchingTool
 
         #endregion
 
-        #region Rendering
+        #region Looks, items and parts
 
         /// <summary>
         /// Compared with the default value-type Equals, field by field, to decide whether the bar
