@@ -365,10 +365,8 @@ namespace RhinoSketchingTool
             RhinoDoc doc = erasing.View.Document;
             RhinoViewport viewport = erasing.View.ActiveViewport;
             Point2d pointer = new Point2d(point.X, point.Y);
-            Double radius = EraseRadius;
-            Double step = EraseStep;
             // Comments under the eraser go first, in the same undo record.
-            Boolean changed = EraseCommentsAt(erasing.View, point, radius);
+            Boolean changed = EraseCommentsAt(erasing.View, point, EraseRadius);
 
             // Walked backwards, so removing index i leaves the strokes not yet visited in place.
             // Pieces appended by KeepRun are not visited again in this call.
@@ -379,7 +377,7 @@ namespace RhinoSketchingTool
 
                 Point2d?[] screen = new Point2d?[stroke.Points.Length];
                 for (Int32 j = 0; j < screen.Length; j++) screen[j] = ToScreen(viewport, stroke.Points[j]);
-                if (!Touches(screen, pointer, radius)) continue;
+                if (!Touches(screen, pointer, EraseRadius)) continue;
 
                 BeginChange(doc);
                 RhinoObject obj = doc.Objects.FindId(stroke.Id);
@@ -402,7 +400,7 @@ namespace RhinoSketchingTool
                     // A segment with an end behind the camera gets a single step.
                     Double length = screen[j - 1].HasValue && screen[j].HasValue ? screen[j - 1].Value.DistanceTo(screen[j].Value) : 0;
                     // Example: a 10-pixel segment gets 4 steps of 2.5 pixels.
-                    Int32 steps = Math.Max(1, (Int32)Math.Ceiling(length / step));
+                    Int32 steps = Math.Max(1, (Int32)Math.Ceiling(length / EraseStep));
                     for (Int32 k = 1; k <= steps; k++)
                     {
                         Double along = (Double)k / steps;
@@ -417,7 +415,7 @@ namespace RhinoSketchingTool
                 for (Int32 j = 0; j < dense.Count; j++)
                 {
                     Point2d? at = ToScreen(viewport, dense[j]);
-                    if (at.HasValue && at.Value.DistanceTo(pointer) < radius)
+                    if (at.HasValue && at.Value.DistanceTo(pointer) < EraseRadius)
                     {
                         // Each point inside the eraser ends the current run.
                         KeepRun(doc, stroke, run, runPlaces);

@@ -780,8 +780,8 @@ namespace RhinoSketchingTool
         {
             // The origin tolerance grows with distance from the world origin, as 1e-6 × (1 + |x| +
             // |y| + |z|): about 0.001 at (1000, 0, 0). The axes use a fixed 1e-6.
-            Double scale = 1e-6 * (1 + Math.Abs(a.Origin.X) + Math.Abs(a.Origin.Y) + Math.Abs(a.Origin.Z));
-            return a.Origin.EpsilonEquals(b.Origin, scale)
+            Double originTolerance = 1e-6 * (1 + Math.Abs(a.Origin.X) + Math.Abs(a.Origin.Y) + Math.Abs(a.Origin.Z));
+            return a.Origin.EpsilonEquals(b.Origin, originTolerance)
                 && a.XAxis.EpsilonEquals(b.XAxis, 1e-6) && a.YAxis.EpsilonEquals(b.YAxis, 1e-6);
         }
 

@@ -177,8 +177,8 @@ namespace RhinoSketchingTool
         public event EventHandler SceneChanged;
 
         /// <summary>
-        /// Every handler below only marks the scenes stale; rereading waits until a scene is next
-        /// asked for. The handlers are anonymous, so none of them can be removed later.
+        /// The document handlers below only mark the scenes stale; rereading waits until a scene is
+        /// next asked for. The handlers are anonymous, so none of them can be removed later.
         /// </summary>
         private void StartComments()
         {
@@ -545,15 +545,15 @@ namespace RhinoSketchingTool
             // While a comment is being written, no label or aim is tracked.
             Comment under = writing == null ? LabelAt(view, point) : null;
             Aim next = Tool == SketchTool.Comment && under == null && writing == null ? AimAt(view, point) : null;
-            Guid comment = under != null ? under.Id : Guid.Empty;
+            Guid commentId = under != null ? under.Id : Guid.Empty;
 
             // Counted as unchanged when the aim kept its view, moved less than half a pixel, and
             // kept its chip and sketch. Otherwise every pointer move would redraw.
-            bool unchanged = comment == overComment
+            bool unchanged = commentId == overComment
                 && (aim == null) == (next == null)
                 && (aim == null || aim.View == next.View && aim.Screen.DistanceTo(next.Screen) < 0.5
                     && aim.Chip == next.Chip && aim.Sketch == next.Sketch);
-            overComment = comment; aim = next;
+            overComment = commentId; aim = next;
             if (!unchanged) view.Redraw();
         }
 
@@ -574,12 +574,12 @@ namespace RhinoSketchingTool
             if (view == null || view.Document == null) return null;
             RhinoDoc doc = view.Document;
             Double scale = Toolbar.Scale(view);
-            List<Comment> scene = SceneOf(doc).Comments;
+            List<Comment> comments = SceneOf(doc).Comments;
             // Walked backwards because PaintComments draws in list order, so the topmost label is
             // found first.
-            for (Int32 i = scene.Count - 1; i >= 0; i--)
+            for (Int32 i = comments.Count - 1; i >= 0; i--)
             {
-                Comment comment = scene[i];
+                Comment comment = comments[i];
                 if (!comment.Visible) continue;
                 System.Drawing.RectangleF pill; System.Drawing.Point corner; LabelPicture label;
                 if (LabelBox(view.ActiveViewport, doc, comment, scale, out pill, out corner, out label)
@@ -1326,8 +1326,8 @@ namespace RhinoSketchingTool
         private static void PaintAddImage(System.Windows.Media.DrawingContext context, System.Windows.Rect box)
         {
             // A 14-unit glyph centred in the button box.
-            Double at = box.X + (box.Width - 14) / 2, down = box.Y + (box.Height - 14) / 2;
-            foreach (String path in PictureGlyph) PaintGlyph(context, path, at, down, 14, Picture.Ink2, 1.5);
+            Double left = box.X + (box.Width - 14) / 2, top = box.Y + (box.Height - 14) / 2;
+            foreach (String path in PictureGlyph) PaintGlyph(context, path, left, top, 14, Picture.Ink2, 1.5);
         }
 
         private SketchController.LabelPicture ImageCard(int width, int height, Double scale)

@@ -15,7 +15,7 @@ namespace RhinoSketchingTool
         /// <summary>
         /// Whether the last left press was taken by the toolbar or a stroke.
         /// </summary>
-        private bool decided;
+        private bool pressTaken;
 
         public SketchMouse(SketchController controller) => this.controller = controller;
 
@@ -38,12 +38,12 @@ namespace RhinoSketchingTool
             if (e.MouseButton != MouseButton.Left)
                 return;
             // Reset on every left press, so a release is taken only after a press this tool took.
-            decided = false;
+            pressTaken = false;
             Guard(() =>
             {
                 if (controller.Toolbar.Press(e.View, e.ViewportPoint, doubleClick))
                 {
-                    decided = true;
+                    pressTaken = true;
                     // Cancelling keeps the host and any command from getting the press.
                     e.Cancel = true;
                     return;
@@ -58,7 +58,7 @@ namespace RhinoSketchingTool
                 // not taken.
                 if (!controller.PointerDown(e.View, e.ViewportPoint, e.ShiftKeyDown, e.CtrlKeyDown, PenHook.Pressure))
                     return;
-                decided = true;
+                pressTaken = true;
                 e.Cancel = true;
             });
         }
@@ -96,10 +96,10 @@ namespace RhinoSketchingTool
         /// </summary>
         protected override void OnMouseUp(MouseCallbackEventArgs e)
         {
-            if (e.MouseButton != MouseButton.Left || !decided)
+            if (e.MouseButton != MouseButton.Left || !pressTaken)
                 return;
             // Cleared so only one release is taken for each press.
-            decided = false;
+            pressTaken = false;
             e.Cancel = true;
             // The toolbar gets the release while busy; otherwise it ends the stroke.
             if (controller.Toolbar.Busy)
