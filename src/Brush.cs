@@ -27,7 +27,7 @@ namespace RhinoSketchingTool
         /// <summary>Diameter(ex. pressure), in pixels. Clamped to 1 to 40.</summary>
         public double Size { get => size; set => size = Math.Max(MinSize, Math.Min(MaxSize, value)); }
 
-        /// <summary>Pen pressure this screen assumes when it does not know the real one.</summary>
+        /// <summary>How much pen pressure shapes the stroke: 0 ignores it, 1 uses it fully.</summary>
         public double Pressure { get => pressure; set => pressure = Math.Max(0, Math.Min(1, value)); }
 
         /// <summary>How strongly marks pile up on themselves, from MinOpacity to 1.</summary>

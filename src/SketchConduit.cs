@@ -163,7 +163,7 @@ namespace RhinoSketchingTool
                     continue;
                 sheet.Dabs[key] = stroke;
                 var visible = AnnotationGroups.Visible(doc, obj.Attributes);
-                // A stroke drawn within a named view is worn only in that view.
+                // A stroke drawn within a named view is shown only in that view.
                 var view = obj.Attributes.GetUserString("Crayon.NamedView");
                 var placed = new Painted
                 {
@@ -524,14 +524,14 @@ namespace RhinoSketchingTool
         /// </summary>
         private sealed class Hairlines : DisplayConduit
         {
-            private readonly SketchConduit strokes;
+            private readonly SketchConduit conduit;
 
-            public Hairlines(SketchConduit strokes) => this.strokes = strokes;
+            public Hairlines(SketchConduit conduit) => this.conduit = conduit;
 
             protected override void PreDrawObject(DrawObjectEventArgs e)
             {
                 var obj = e.RhinoObject;
-                if (obj == null || obj.ObjectType != ObjectType.Curve || !strokes.IsPainted(obj))
+                if (obj == null || obj.ObjectType != ObjectType.Curve || !conduit.IsPainted(obj))
                     return;
                 // A non-zero count from IsSelected or IsHighlighted means the curve is selected or
                 // highlighted.

@@ -272,8 +272,8 @@ internal static class Sidebar
 
     static bool InSameContainer(Guid panel)
     {
-        var sketch = Panels.PanelDockBar(Sketch);
+        var sketchBar = Panels.PanelDockBar(Sketch);
         // An empty dock bar id never counts as shared, even when both panels return it.
-        return sketch != Guid.Empty && Panels.PanelDockBar(panel) == sketch;
+        return sketchBar != Guid.Empty && Panels.PanelDockBar(panel) == sketchBar;
     }
 }

@@ -113,14 +113,14 @@ namespace RhinoSketchingTool
             do
             {
                 // Past the last point the edge is the point with itself.
-                var edgeIndex = Math.Min(at + 1, n - 1);
+                var endIndex = Math.Min(at + 1, n - 1);
                 var t = edge > 0 ? next / edge : 0.0;
-                var where = points[at] + (points[edgeIndex] - points[at]) * t;
-                var width = paint.Widths[at] + (paint.Widths[edgeIndex] - paint.Widths[at]) * t;
-                var flow = paint.Flows[at] + (paint.Flows[edgeIndex] - paint.Flows[at]) * t;
+                var where = points[at] + (points[endIndex] - points[at]) * t;
+                var width = paint.Widths[at] + (paint.Widths[endIndex] - paint.Widths[at]) * t;
+                var flow = paint.Flows[at] + (paint.Flows[endIndex] - paint.Flows[at]) * t;
                 var hardness = paint.Hardnesses == null
                     ? paint.Hardness
-                    : paint.Hardnesses[at] + (paint.Hardnesses[edgeIndex] - paint.Hardnesses[at]) * t;
+                    : paint.Hardnesses[at] + (paint.Hardnesses[endIndex] - paint.Hardnesses[at]) * t;
 
                 // The size level for this width, dithered between neighbouring levels. Capped before
                 // the cast, so a zero width (an infinite level) takes the narrowest.

@@ -8,8 +8,8 @@ namespace RhinoSketchingTool
     /// <summary>
     /// How a stroke's outline is painted, saved on the object's attributes beside its points.
     /// 
-    /// "SketchingTool.Points" holds two hex digits per point, width then flow, each share of
-    /// <see cref="Widest"/> and 255.
+    /// "SketchingTool.Points" holds four hex digits per point, two for width then two for flow,
+    /// each a share of <see cref="Widest"/> and 255.
     /// </summary>
     internal sealed class StrokePaint
     {
@@ -98,15 +98,15 @@ namespace RhinoSketchingTool
                 paint.Flows[i] = flow / 255.0;
             }
 
-            var hb = attributes.GetUserString(HardnessKey);
+            var hardnesses = attributes.GetUserString(HardnessKey);
             // A hardness string of the wrong length, or with a bad digit, drops only the
             // hardnesses, not the whole paint.
-            if (hb != null && hb.Length == count * 2)
+            if (hardnesses != null && hardnesses.Length == count * 2)
             {
                 paint.Hardnesses = new double[count];
                 for (int i = 0; i < count; i++)
                 {
-                    if (!Hex(hb, i * 2, out var share)) { paint.Hardnesses = null; break; }
+                    if (!Hex(hardnesses, i * 2, out var share)) { paint.Hardnesses = null; break; }
                     paint.Hardnesses[i] = share / 255.0;
                 }
             }
