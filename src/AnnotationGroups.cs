@@ -155,7 +155,7 @@ internal static partial class AnnotationGroups
             if (layer.ParentLayerId == Guid.Empty) return true;
             // An id that is not found gives a negative index, which the range check treats as a
             // missing layer.
-            index = doc.Layers.Find(layer.ParentLayerId, true, -2147483647);
+            index = doc.Layers.Find(layer.ParentLayerId, true, RhinoMath.UnsetIntIndex);
         }
         return true;
     }
@@ -163,7 +163,7 @@ internal static partial class AnnotationGroups
     static Layer LayerOf(RhinoDoc doc, Guid id)
     {
         if (id == Guid.Empty) return null;
-        int index = doc.Layers.Find(id, true, -2147483647);
+        int index = doc.Layers.Find(id, true, RhinoMath.UnsetIntIndex);
         Layer layer = index >= 0 && index < doc.Layers.Count ? doc.Layers[index] : null;
         return layer != null && !layer.IsDeleted ? layer : null;
     }
@@ -374,10 +374,10 @@ internal static partial class AnnotationGroups
         AnnotationGroup group = state.Find(comment, state.Active(comment));
         if (group != null && !group.Visible)
         {
-            Layer shelf = Parent(doc, comment, comment ? state.CommentParent : state.SketchParent);
+            Layer parent = Parent(doc, comment, comment ? state.CommentParent : state.SketchParent);
             // A hidden active group is reused only when it has a layer and the whole parent is
             // hidden. Otherwise a new group is started.
-            if (group.LayerId == Guid.Empty || shelf == null || Shown(doc, shelf.Index))
+            if (group.LayerId == Guid.Empty || parent == null || Shown(doc, parent.Index))
                 group = null;
         }
         if (group == null)

@@ -5,7 +5,7 @@ namespace RhinoSketchingTool
 {
     /// <summary>
     /// A note about one 3D point: its number, where it sits and which way it
-    /// faces, its words and the image drawn of them, and whether it is shown.
+    /// faces, its words and any picture put on it, and whether it is shown.
     /// </summary>
     internal sealed class Comment
     {
@@ -32,20 +32,21 @@ namespace RhinoSketchingTool
         public Guid Sketch;
 
         /// <summary>
-        /// Another id held with the comment; Guid.Empty until it is set.
+        /// The model object the comment sits on: Guid.Empty where it sits on a stroke or in a
+        /// place of its own.
         /// </summary>
         public Guid Object;
 
-        /// <summary>The image drawn of the comment.</summary>
+        /// <summary>The id of the picture put on the comment; "" for none.</summary>
         public string Image = "";
 
-        /// <summary>The width of the drawn image, in pixels.</summary>
+        /// <summary>The width of the picture, in pixels.</summary>
         public int ImageWidth;
 
-        /// <summary>The height of the drawn image, in pixels.</summary>
+        /// <summary>The height of the picture, in pixels.</summary>
         public int ImageHeight;
 
-        /// <summary>An image not yet taken into <see cref="Image"/>.</summary>
+        /// <summary>The picture's bytes, not yet written to the document.</summary>
         public byte[] NewImage;
     }
 }

@@ -15,7 +15,7 @@ namespace RhinoSketchingTool
     // straight ARGB; the pixels end up in a System.Drawing bitmap.
     internal static class Picture
     {
-        // Palette: the design-system tokens. Each is a static so it re-reads
+        // Palette: the design-system tokens. The themed ones are properties, so they re-read
         // Theme.Dark on every use — the sketch follows the Rhino theme.
         public static readonly Color Accent = Rgb(151, 49, 176);
         public static Color Ink => Theme.Dark ? Rgb(238, 240, 243) : Rgb(21, 23, 28);

@@ -258,7 +258,7 @@ namespace RhinoSketchingTool
             else if (type == "hideUsed") AnnotationGroups.ToggleHideUsed(RhinoDoc.ActiveDoc);
             else if (type == "height")
             {
-                // The page reports its height in device pixels with its own
+                // The page reports its height in CSS pixels with its own
                 // device-pixel ratio; the header answers in panel-local DIPs.
                 if (header && double.TryParse(value, NumberStyles.Float,
                     CultureInfo.InvariantCulture, out double pixels))
@@ -283,16 +283,16 @@ namespace RhinoSketchingTool
                 if (group.Length == 2 && (group[0] == "sketch" || group[0] == "comment")
                     && int.TryParse(group[1], out int groupNumber))
                 {
-                    bool comments = group[0] == "comment";
+                    bool comment = group[0] == "comment";
                     if (type == "groupActive")
-                        AnnotationGroups.SetActive(RhinoDoc.ActiveDoc, comments, groupNumber);
+                        AnnotationGroups.SetActive(RhinoDoc.ActiveDoc, comment, groupNumber);
                     else if (type == "groupVisible")
-                        AnnotationGroups.ToggleGroup(RhinoDoc.ActiveDoc, comments, groupNumber);
+                        AnnotationGroups.ToggleGroup(RhinoDoc.ActiveDoc, comment, groupNumber);
                     else if (type == "groupDelete")
-                        AnnotationGroups.Delete(RhinoDoc.ActiveDoc, comments, groupNumber);
+                        AnnotationGroups.Delete(RhinoDoc.ActiveDoc, comment, groupNumber);
                     else if (type == "groupContext")
-                        AnnotationGroups.ToggleContext(RhinoDoc.ActiveDoc, comments, groupNumber);
-                    else AnnotationGroups.Rename(RhinoDoc.ActiveDoc, comments, groupNumber,
+                        AnnotationGroups.ToggleContext(RhinoDoc.ActiveDoc, comment, groupNumber);
+                    else AnnotationGroups.Rename(RhinoDoc.ActiveDoc, comment, groupNumber,
                         Json.Text(Json.At(action, "name")));
                 }
             }

@@ -1,4 +1,4 @@
-// Stand-in for Rhino's application object (RhinoApp), its units and the plug-ins' persistent settings.
+// Stand-in for Rhino's application object (RhinoApp), its units, RhinoMath's unset index and the plug-ins' persistent settings.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -11,6 +11,11 @@ using System.Xml.Linq;
 namespace Rhino
 {
     public enum UnitSystem { None = 0, Microns = 1, Millimeters = 2, Centimeters = 3, Meters = 4, Kilometers = 5, Inches = 8, Feet = 9 }
+
+    public static class RhinoMath
+    {
+        public const int UnsetIntIndex = -2147483647;
+    }
 
     public static class RhinoApp
     {
