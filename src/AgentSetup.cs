@@ -144,7 +144,7 @@ namespace RhinoSketchingTool
             /// <summary>
             /// Transcript index where this prompt's turn begins; Completed scans entries from here.
             /// </summary>
-            internal int Entry;
+            internal int FirstEntry;
 
             internal bool HideUsed;
 
@@ -168,7 +168,7 @@ namespace RhinoSketchingTool
 
             // Any failed or stopped tool, refused approval or error notice in this turn leaves the
             // groups visible.
-            bool suspect = prompt.Transcript.Entries.Skip(prompt.Entry).Any(entry =>
+            bool suspect = prompt.Transcript.Entries.Skip(prompt.FirstEntry).Any(entry =>
                 entry is ToolCall tool && (tool.Status == "error" || tool.Status == "stopped")
                 || entry is Approval approval && (approval.Status == "denied" || approval.Status == "cancelled")
                 || entry is Notice notice && notice.Error);
@@ -432,20 +432,20 @@ namespace RhinoSketchingTool
             RhinoDoc doc = RhinoDoc.ActiveDoc;
             AnnotationGroupState state = AnnotationGroups.Read(doc);
             DrawingContextSnapshot context = DrawingContext.Capture(doc);
-            // Captured before Session.Send, so Entry points at the first entry this turn adds.
+            // Captured before Session.Send, so FirstEntry points at the first entry this turn adds.
             PromptGroup prompt = new PromptGroup
             {
                 Document = doc?.RuntimeSerialNumber ?? 0,
                 Transcript = Session.Transcript,
-                Entry = Session.Transcript.Entries.Count,
+                FirstEntry = Session.Transcript.Entries.Count,
                 HideUsed = state.HideUsed,
                 Context = context,
             };
 
             // Pictures from the checked comment groups go along with the user's attachments.
-            List<ChatAttachment> images = new List<ChatAttachment>(Attachments);
-            images.AddRange(CommentPictures(doc, context));
-            if (!Session.Send(text, images, context.Text))
+            List<ChatAttachment> attachments = new List<ChatAttachment>(Attachments);
+            attachments.AddRange(CommentPictures(doc, context));
+            if (!Session.Send(text, attachments, context.Text))
             {
                 // When the send is refused, the attachments stay for the next try.
                 return false;
@@ -536,9 +536,9 @@ namespace RhinoSketchingTool
             // since changed.
             endpoints[provider] = endpoint;
             connectionGenerations[provider] = RhinoMcpConnection.Generation;
-            bool codex = provider == "codex";
-            string configured = Settings.GetString(codex ? "CodexCli" : "AgentCli", string.Empty);
-            string[] command = codex ? CodexCli.Find(configured) : ClaudeCli.Find(configured);
+            bool isCodex = provider == "codex";
+            string configured = Settings.GetString(isCodex ? "CodexCli" : "AgentCli", string.Empty);
+            string[] command = isCodex ? CodexCli.Find(configured) : ClaudeCli.Find(configured);
             if (command == null)
             {
                 // LaunchException carries the message shown to the user.
@@ -552,12 +552,12 @@ namespace RhinoSketchingTool
                 Command = command,
                 Folder = Folder(),
                 McpUrl = endpoint,
-                Effort = Settings.GetString(codex ? "CodexEffort" : "AgentEffort", string.Empty),
+                Effort = Settings.GetString(isCodex ? "CodexEffort" : "AgentEffort", string.Empty),
                 SystemPrompt = SystemPrompt + (endpoint.Length > 0
                 ? "RhinoMCP is configured as crayon_rhino for this Rhino document. Use its MCP tools to inspect and edit this model. Use crayon_rhino instead of other Rhino servers: it is bound to the user's current document. Verify tool results before claiming success. If tools are unavailable, report the connection failure instead of pretending to see or change the model."
                 : "RhinoMCP is unavailable. You cannot inspect or edit the Rhino model. Tell the user: " + RhinoMcpConnection.Message),
-                Model = Settings.GetString(codex ? "CodexModel" : "AgentModel", string.Empty),
-                Mode = Settings.GetString(codex ? "CodexMode" : "AgentMode", string.Empty),
+                Model = Settings.GetString(isCodex ? "CodexModel" : "AgentModel", string.Empty),
+                Mode = Settings.GetString(isCodex ? "CodexMode" : "AgentMode", string.Empty),
                 DisallowedTools = { "AskUserQuestion" },
             };
         }
@@ -727,7 +727,7 @@ namespace RhinoSketchingTool
             return thumbs[file.Id] = result;
         }
 
-        /// <summary>The folder pasted attachments are written to, beside the user's settings.</summary>
+        /// <summary>The folder, under the user's application data, that pasted attachments or comment pictures are written to.</summary>
         public static string Folder(string name)
         {
             string folder = System.IO.Path.Combine(

@@ -24,7 +24,7 @@ namespace RhinoSketchingTool
     private bool dirty = true;
     private bool? lastDark;
     private int contextTick;
-    private int[] context = new int[2];
+    private int[] contextCounts = new int[2];
     private string lastMcpMessage;
     private Transcript told;
 
@@ -192,7 +192,7 @@ namespace RhinoSketchingTool
           int[] counts = DrawingContext.GroupCounts(Rhino.RhinoDoc.ActiveDoc);
           // Slot 0 is sent as the sketch group count and slot 1 as the comment group count. A
           // failing count leaves the last values shown.
-          if (counts[0] != context[0] || counts[1] != context[1]) { context = counts; dirty = true; }
+          if (counts[0] != contextCounts[0] || counts[1] != contextCounts[1]) { contextCounts = counts; dirty = true; }
         }
         catch { }
       }
@@ -266,8 +266,8 @@ namespace RhinoSketchingTool
         ["mcpMessage"] = RhinoMcpConnection.Message,
         ["mcpMissing"] = RhinoMcpConnection.Missing,
         ["dark"] = Theme.Dark,
-        ["contextSketchGroups"] = context[0],
-        ["contextCommentGroups"] = context[1],
+        ["contextSketchGroups"] = contextCounts[0],
+        ["contextCommentGroups"] = contextCounts[1],
         ["providerChosen"] = Agent.ProviderChosen,
         ["providerLabel"] = Agent.Label,
         ["attachments"] = Agent.Attachments.Select(file => (object)new Dictionary<string, object>

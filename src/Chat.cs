@@ -222,7 +222,7 @@ namespace RhinoSketchingTool
 
     private void Assistant(Dictionary<string, object> whole)
     {
-      var message = Json.Text(Json.At(whole, "id"));
+      var messageId = Json.Text(Json.At(whole, "id"));
       foreach (var raw in Json.List(Json.At(whole, "content")))
       {
         var block = Json.Map(raw);
@@ -231,15 +231,15 @@ namespace RhinoSketchingTool
           case "text":
           {
             var text = Json.Text(Json.At(block, "text"));
-            if (!streams.TryGetValue(message, out var list)) streams[message] = list = new List<AssistantText>();
+            if (!streams.TryGetValue(messageId, out var list)) streams[messageId] = list = new List<AssistantText>();
             // A message is usually several blocks. Pairing by order lines the
             // streamed half up block for block, which keeps the gaps between
             // them exactly where they were — guessing "the last one still
             // streaming" instead draws the whole message on top of itself.
-            finals.TryGetValue(message, out var seen);
+            finals.TryGetValue(messageId, out var seen);
             // The count is per text block, not per line. If two blocks were streamed and the whole
             // brings three, the first two overwrite list[0] and list[1] and the third is appended.
-            finals[message] = seen + 1;
+            finals[messageId] = seen + 1;
             if (seen < list.Count) { list[seen].Text = text; list[seen].Streaming = false; break; }
             // A blank block with no streamed partner is still counted but never drawn.
             if (text.Trim().Length > 0) list.Add(Add(new AssistantText { Text = text }));
@@ -260,9 +260,9 @@ namespace RhinoSketchingTool
       Thinking = false;
     }
 
-    private void Results(Dictionary<string, object> whole)
+    private void Results(Dictionary<string, object> message)
     {
-      foreach (var raw in Json.List(Json.At(whole, "content")))
+      foreach (var raw in Json.List(Json.At(message, "content")))
       {
         var block = Json.Map(raw);
         if (Json.Text(Json.At(block, "type")) != "tool_result") continue;

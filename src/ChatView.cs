@@ -214,11 +214,11 @@ namespace RhinoSketchingTool
                     warmed = true;
                     Agent.Open();
                 }
-                bool drained = session.Poll(400);
+                bool changed = session.Poll(400);
                 bool busy = session.Status != "idle" || session.SigningIn;
                 tick++;
                 // While busy, every tick refreshes, which is what moves the spinner's dots.
-                if (drained || busy || !ReferenceEquals(listed, session.Transcript)) Refresh();
+                if (changed || busy || !ReferenceEquals(listed, session.Transcript)) Refresh();
             }
             catch (Exception failure)
             {
@@ -481,9 +481,9 @@ namespace RhinoSketchingTool
 
         Button ActionButton(string text, Action action)
         {
-            var item = new Button { Text = text };
-            item.Click += (s, e) => { action(); Refresh(); };
-            return item;
+            var button = new Button { Text = text };
+            button.Click += (s, e) => { action(); Refresh(); };
+            return button;
         }
 
         /// <summary>
@@ -557,12 +557,12 @@ namespace RhinoSketchingTool
 
             var buttons = new StackLayout { Orientation = Orientation.Horizontal, Spacing = 6 };
             var answered = new Label { TextColor = Muted, Visible = false };
-            var approvals = new[] {
+            var choices = new[] {
                 new[] { "Allow", "allow", "Allow this once" },
                 new[] { "For chat", "always", "Allow " + tool + " for the rest of this chat" },
                 new[] { "Deny", "deny", "Do not allow it" }
             };
-            foreach (var choice in approvals)
+            foreach (var choice in choices)
             {
                 // Copied per choice so each button sends its own decision.
                 var decision = choice[1];

@@ -420,8 +420,8 @@ namespace RhinoSketchingTool
                     approvals[key] = id; mcpApprovals[key] = data;
                     var name = Json.Text(Json.At(meta, "tool_name"));
                     if (name.Length == 0) name = Json.Text(Json.At(meta, "tool_title"));
-                    var tool = Json.Map(Json.At(meta, "tool_params"));
-                    Transcript.AddApproval(key, name.Length > 0 ? name : "Rhino tool", tool, Json.Text(Json.At(data, "message")) + "\n" + Transcript.ToolSummary(tool, 4000));
+                    var input = Json.Map(Json.At(meta, "tool_params"));
+                    Transcript.AddApproval(key, name.Length > 0 ? name : "Rhino tool", input, Json.Text(Json.At(data, "message")) + "\n" + Transcript.ToolSummary(input, 4000));
                     return;
                 }
             }
@@ -499,9 +499,9 @@ namespace RhinoSketchingTool
         {
             // One entry per item ID, so deltas and started/completed events for the same message
             // update the same transcript entry.
-            if (!texts.TryGetValue(id, out var item)) texts[id] = item = Transcript.Add(new AssistantText { Text = "", Streaming = true });
+            if (!texts.TryGetValue(id, out var entry)) texts[id] = entry = Transcript.Add(new AssistantText { Text = "", Streaming = true });
             Transcript.Thinking = false;
-            return item;
+            return entry;
         }
 
         void Item(Dictionary<string, object> item, bool completed)
